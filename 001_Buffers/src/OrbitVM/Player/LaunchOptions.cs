@@ -1,0 +1,64 @@
+namespace OrbitVM.Player;
+
+internal sealed class LaunchOptions
+{
+    private string? _host;
+    private int _port = 5555;
+    private string? _title;
+    private bool _verbose;
+
+    /// <summary>
+    /// The executable that drives the device; when given, it is used instead of an instance.
+    /// </summary>
+    public string? ProfilePath { get; private set; }
+
+    public string? InstanceName { get; private set; }
+
+    /// <summary>
+    /// Reads --profile PATH, --instance NAME, --host DIR, --port N, --title T and --verbose.
+    /// </summary>
+    public static LaunchOptions Parse(string[] args)
+    {
+        var options = new LaunchOptions();
+        for (var i = 0; i < args.Length; i++)
+        {
+            switch (args[i])
+            {
+                case "--profile":
+                    options.ProfilePath = args[++i];
+                    break;
+                case "--instance":
+                    options.InstanceName = args[++i];
+                    break;
+                case "--host":
+                    options._host = args[++i];
+                    break;
+                case "--port":
+                    options._port = int.Parse(args[++i]);
+                    break;
+                case "--title":
+                    options._title = args[++i];
+                    break;
+                case "--verbose":
+                    options._verbose = true;
+                    break;
+                default:
+                    throw new ArgumentException("Unknown option: " + args[i]);
+            }
+        }
+        return options;
+    }
+
+    public string GetHost() => _host ?? PathLocator.GetDefaultHost();
+
+    public int GetPort() => _port;
+
+    public string? GetTitle() => _title;
+
+    public bool GetVerbose() => _verbose;
+
+    /// <summary>
+    /// The folder of the host that holds the instances.
+    /// </summary>
+    public string GetDataFolder() => PathLocator.GetInstancesFolder(GetHost());
+}
