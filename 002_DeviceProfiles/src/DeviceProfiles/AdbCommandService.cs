@@ -185,7 +185,7 @@ public sealed partial class AdbCommandService
         // With no serial, no device option is sent and the bridge executable chooses the device.
         var serialArguments = string.IsNullOrWhiteSpace(serial)
             ? string.Empty
-            : Messages.SerialOptionPrefix + serial + Messages.ArgumentSeparator;
+            : Messages.SerialOptionPrefix + serial + Messages.ArgumentSeparator();
 
         return await _externalRunner.RunAsync(_settings.AdbPath, serialArguments + command, cancellationToken);
     }
@@ -234,6 +234,22 @@ public sealed partial class AdbCommandService
         // action runs inside the lambda, so its exceptions are thrown within the try block above
         // and turned into results.
         return ExecuteAsync(() => Task.FromResult(action()), cancellationToken);
+    }
+
+    /// <summary>
+    /// Like ExecuteAsync, but any failure gives the fallback value instead of a result.
+    /// </summary>
+    private static Task<T> ExecuteOrDefaultAsync<T>(Func<T> action, T fallback, CancellationToken cancellationToken)
+    {
+        try
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            return Task.FromResult(action());
+        }
+        catch (Exception)
+        {
+            return Task.FromResult(fallback);
+        }
     }
 
     /// <summary>

@@ -20,7 +20,7 @@ public sealed class ProxyListener : IAsyncDisposable
 
     public int Port => _port;
     public string Label => _endpoint.Address?.ToString() ?? "";
-    public string Description => _endpoint.GetLabel();
+    public string Description => _endpoint.Label;
 
     private ProxyListener(int port, ProxyEndpoint endpoint)
     {

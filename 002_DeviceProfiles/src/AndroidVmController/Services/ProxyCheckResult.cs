@@ -31,6 +31,8 @@ public sealed class ProxyCheckResult
     public string CheckError { get; set; } = string.Empty;
     public string LastCheckedAt { get; set; } = string.Empty;
 
+    public const string TaipeiTimeZone = "Asia/Taipei";
+
     /// <summary>
     /// Sets only the id, status, error and timestamp. Location, ISP and coordinates keep their
     /// defaults, and LatencyMs stays null.

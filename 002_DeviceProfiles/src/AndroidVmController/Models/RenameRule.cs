@@ -1,0 +1,32 @@
+using Data;
+
+namespace AndroidVmController.Models;
+
+/// <summary>
+/// Names an imported VM: the base name, numbered after the VMs that already carry it.
+/// </summary>
+public sealed class RenameRule
+{
+    public string baseName = string.Empty;
+    public string newName = string.Empty;
+
+    /// <summary>
+    /// True for the base name itself and for the numbered names this rule gives (base, separator, number).
+    /// </summary>
+    public bool MatchesBaseName(DeviceSpoofProfile device)
+    {
+        var label = device.GetLabel();
+        if (string.Equals(label, baseName, StringComparison.OrdinalIgnoreCase))
+        {
+            return true;
+        }
+
+        var prefix = baseName + Messages.feg();
+        return label.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && int.TryParse(label[prefix.Length..], out _);
+    }
+
+    public bool MatchesNewName(DeviceSpoofProfile device)
+    {
+        return string.Equals(device.GetLabel(), newName, StringComparison.OrdinalIgnoreCase);
+    }
+}

@@ -1,0 +1,9 @@
+namespace SharpAdbClient;
+
+public enum DeviceState
+{
+    Unknown,
+    Offline,
+    Online,
+    Unauthorized
+}

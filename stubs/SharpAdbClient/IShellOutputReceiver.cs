@@ -1,0 +1,10 @@
+namespace SharpAdbClient;
+
+public interface IShellOutputReceiver
+{
+    bool ParsesErrors { get; }
+
+    void AddOutput(string line);
+
+    void Flush();
+}
