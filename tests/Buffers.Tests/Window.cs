@@ -13,7 +13,6 @@ namespace Buffers.Tests;
 internal sealed class Window : IDisposable
 {
     public static readonly string Adb = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/adb"));
-    public static readonly List<Exception> Errors = new();
     private static readonly Control Ui = StartUiThread();
     public readonly string Dir = NewFolder();
     public MainForm Form = null!;
@@ -66,6 +65,22 @@ internal sealed class Window : IDisposable
     public void Click(string text)
         => Ui.BeginInvoke(new Action(() => Rail.Controls.OfType<Button>().Single(b => b.Text == text).PerformClick()));
 
+    /// <summary>
+    /// Clicks a rail button and returns the errors its async void action posts back: Mono's
+    /// message loop drops those, so the click runs under a context that records them.
+    /// </summary>
+    public List<Exception> ClickCatching(string text)
+    {
+        var context = new RecordingContext(Run(() => SynchronizationContext.Current!));
+        Ui.BeginInvoke(new Action(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(context);
+            Rail.Controls.OfType<Button>().Single(b => b.Text == text).PerformClick();
+            SynchronizationContext.SetSynchronizationContext(context.Ui);
+        }));
+        return context.Errors;
+    }
+
     public Control Rail => Form.Controls.OfType<FlowLayoutPanel>().Single();
 
     /// <summary>
@@ -96,6 +111,16 @@ internal sealed class Window : IDisposable
         ((Button)dialog.AcceptButton).PerformClick();
     }
 
+    /// <summary>
+    /// Drops files on the window the way a drag and drop ends.
+    /// </summary>
+    public void Drop(params string[] files)
+        => Ui.BeginInvoke(new Action(() => typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(Form, new object[] { new DragEventArgs(new DataObject(DataFormats.FileDrop, files), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) })));
+
+    public void Key(Keys key)
+        => Run(() => typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(Form, new object[] { new Message(), key }));
+
     public void Dispose() => Run(() => Form.Dispose());
 
     // Mono keeps every ToolStrip in this list; a shown context menu is a visible one.
@@ -103,13 +128,23 @@ internal sealed class Window : IDisposable
         => ((IEnumerable)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null))
             .Cast<WeakReference>().Select(w => w.Target).OfType<ContextMenuStrip>().Where(m => m.Visible);
 
+    private sealed class RecordingContext : SynchronizationContext
+    {
+        public readonly SynchronizationContext Ui;
+        public readonly List<Exception> Errors = new();
+
+        public RecordingContext(SynchronizationContext ui) => Ui = ui;
+
+        public override void Post(SendOrPostCallback callback, object? state)
+            => Ui.Post(s => { try { callback(s); } catch (Exception e) { lock (Errors) Errors.Add(e); } }, state);
+    }
+
     private static Control StartUiThread()
     {
         Control? ui = null;
         using var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            Application.ThreadException += (_, e) => { lock (Errors) Errors.Add(e.Exception); };
             ui = new Control();
             _ = ui.Handle;
             ready.Set();
