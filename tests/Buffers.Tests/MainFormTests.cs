@@ -74,32 +74,20 @@ public class MainFormTests
         window.WaitStatus(DecodedString310() + 0);
     }
 
+    // Home, Back and App switch, then Volume up, Volume down and Power: each sends its key code.
     [Fact]
-    public void SendsHomeBackAndAppSwitch()
+    public void SendsNavigationVolumeAndPowerKeys()
     {
         using var window = Open(NoWindow, "--profile", Adb);
+        var keys = new[] { (DecodedString70(), 3), (DecodedString72(), 4), (DecodedString74(), 187), (DecodedString76(), 24), (DecodedString78(), 25), (DecodedString80(), 26) };
 
-        foreach (var (button, key) in new[] { (DecodedString70(), 3), (DecodedString72(), 4), (DecodedString74(), 187) })
+        foreach (var (button, key) in keys)
         {
             window.Click(button);
             window.WaitLog(DecodedString286() + key);
         }
 
-        Assert.Equal(new[] { DecodedString286() + 3, DecodedString286() + 4, DecodedString286() + 187 }, window.Log.Skip(2));
-    }
-
-    [Fact]
-    public void SendsVolumeAndPower()
-    {
-        using var window = Open(NoWindow, "--profile", Adb);
-
-        foreach (var (button, key) in new[] { (DecodedString76(), 24), (DecodedString78(), 25), (DecodedString80(), 26) })
-        {
-            window.Click(button);
-            window.WaitLog(DecodedString286() + key);
-        }
-
-        Assert.Equal(new[] { DecodedString286() + 24, DecodedString286() + 25, DecodedString286() + 26 }, window.Log.Skip(2));
+        Assert.Equal(keys.Select(k => DecodedString286() + k.Item2), window.Log.Skip(2));
     }
 
     // The save and open dialogs take hidden texts as their filters, which are not valid filters.

@@ -118,6 +118,8 @@ internal sealed class Window : IDisposable
         => Ui.BeginInvoke(new Action(() => typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance)!
             .Invoke(Form, new object[] { new DragEventArgs(new DataObject(DataFormats.FileDrop, files), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) })));
 
+    // Under Xvfb without a window manager the form gets no keyboard focus, so SendKeys does not
+    // reach it; the key goes to the form's own key handler instead.
     public void Key(Keys key)
         => Run(() => typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(Form, new object[] { new Message(), key }));
 
