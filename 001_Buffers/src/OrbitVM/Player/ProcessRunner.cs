@@ -51,7 +51,6 @@ internal sealed class ProcessRunner
                 Kill(process);
                 return (-1, "", "Timed out after " + timeoutMs + " ms: " + _command + " " + arguments);
             }
-            process.WaitForExit();
             return (process.ExitCode, await output, await error);
         }
     }
