@@ -100,8 +100,10 @@ public static class LdPlayerCli
         var output = probe.StandardOutput + "\n" + probe.StandardError;
         int? totalSecs = null;
         var m = DurationRegex.Match(output);
-        if (m.Success && int.TryParse(m.Groups[1].Value, out var parsed))
-            totalSecs = parsed;
+        // The length is hours, minutes and seconds summed; a fraction of a second is dropped.
+        if (m.Success)
+            totalSecs = int.Parse(m.Groups[1].Value) * 3600 + int.Parse(m.Groups[2].Value) * 60
+                + (int)double.Parse(m.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture);
 
         var m2 = DureationFileNameRegex.Match(output);
         string? label = m2 is { Success: true } ? m2.Groups[1].Value : null;
