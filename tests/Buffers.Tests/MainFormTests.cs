@@ -269,17 +269,22 @@ public class MainFormTests
     {
         var host = HostWithInstance(Adb);
         using var window = Open(NoWindow, "--instance", "dev", "--host", host);
+        File.WriteAllText(Path.Combine(window.Dir, "serial"), "127.0.0.1:5556");
         string[]? logWhenClosed = null;
+        string? statusWhenClosed = null;
 
         Run(() =>
         {
-            window.Form.FormClosed += delegate { logWhenClosed = window.Log; };
+            window.Form.FormClosed += delegate { logWhenClosed = window.Log; statusWhenClosed = window.Status; };
             window.Form.Size = new Size(520, 720);
             window.Form.Close();
         });
 
         WaitFor(() => Run(() => window.Form.IsDisposed), "the window to close");
         Assert.Equal("-s 127.0.0.1:5556 emu kill", logWhenClosed!.Last());
+        Assert.Equal("dev shut down", statusWhenClosed);
+        var devices = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Adb, "devices") { RedirectStandardOutput = true, UseShellExecute = false })!;
+        Assert.Equal("List of devices attached", devices.StandardOutput.ReadToEnd().Trim());
         var saved = File.ReadAllText(Path.Combine(host, "instances", "dev.json"));
         Assert.Contains("\"width\":520", saved);
         Assert.Contains("\"height\":720", saved);
