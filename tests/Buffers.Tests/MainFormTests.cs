@@ -114,9 +114,8 @@ public class MainFormTests
 
         window.Drop(files);
 
-        window.WaitLog(DecodedString281() + files[2] + DecodedString282());
+        window.WaitStatus(DecodedString284() + "adb: error: unknown command: " + DecodedString281() + files[2] + DecodedString282());
         Assert.Equal(new[] { DecodedString281() + files[0] + DecodedString282(), DecodedString281() + files[2] + DecodedString282() }, window.Log.Skip(2));
-        Assert.StartsWith(DecodedString284() + "adb: error: unknown command", window.Status);
     }
 
     // An install succeeds only with exit code 0 and the marker on either output.
