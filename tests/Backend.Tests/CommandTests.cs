@@ -136,6 +136,7 @@ public class CommandTests
         });
 
         Assert.True((bool)disabled.Run("db", "--action", "init").Json["success"]!);
+        Assert.True((bool)disabled.Run("db", "--action", "event", "--name", "e", "--payload", "{}").Json["success"]!);
         Assert.Equal(-1, (int)unreachable.Run("db", "--action", "init").Json["exitCode"]!);
         Assert.Equal(-1, (int)unreachable.Run("db", "--action", "event", "--name", "e", "--payload", "{}").Json["exitCode"]!);
         Assert.Empty(unreachable.Run("db", "--action", "kv").Json.AsObject());

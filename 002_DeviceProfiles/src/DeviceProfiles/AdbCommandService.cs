@@ -217,7 +217,9 @@ public sealed partial class AdbCommandService
         try
         {
             using var linkedCts = CreateTimeoutToken(cancellationToken);
-            return await action();
+            // The action runs on the thread pool and is waited for only until the timeout or the
+            // caller's cancellation, so a bridge call that hangs still ends.
+            return await Task.Run(action).WaitAsync(linkedCts.Token);
         }
         catch (OperationCanceledException)
         {

@@ -82,9 +82,10 @@ public sealed partial class DeviceRepository
             while (await reader.ReadAsync(ct))
             {
                 var udid = reader.GetString(0);
-                // Rows that deserialize to null are skipped; malformed JSON throws, which stops
-                // the loop and keeps only the earlier rows.
-                var status = JsonSerializer.Deserialize<SpoofStatus>(reader.GetString(1), jsonOptions);
+                // Rows that deserialize to null and rows with malformed JSON are skipped.
+                SpoofStatus? status;
+                try { status = JsonSerializer.Deserialize<SpoofStatus>(reader.GetString(1), jsonOptions); }
+                catch (JsonException) { continue; }
                 if (status != null)
                     result[udid] = status;
             }

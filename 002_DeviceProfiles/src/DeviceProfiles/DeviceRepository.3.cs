@@ -98,9 +98,10 @@ public sealed partial class DeviceRepository
 
     public async Task<CommandResult> RunCommandAsync(string eventName, object eventPayload, CancellationToken cancellationToken = default)
     {
-        // A failed readiness check is returned unchanged, with its own message.
+        // A failed readiness check is returned unchanged, with its own message, and so is the
+        // disabled database's.
         CommandResult ready = await RunDefaultCommandAsync(cancellationToken);
-        if (!ready.Success)
+        if (!ready.Success || !settings.Enabled)
         {
             return ready;
         }

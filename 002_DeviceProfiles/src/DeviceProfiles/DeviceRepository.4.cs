@@ -21,9 +21,9 @@ public sealed partial class DeviceRepository
         CancellationToken cancellationToken)
     {
         // This runs before any connection is opened, and its failed result is returned unchanged,
-        // so nothing is written unless it succeeds.
+        // so nothing is written unless it succeeds. A disabled database passes it and is skipped.
         var schemaResult = await RunDefaultCommandAsync(cancellationToken);
-        if (!schemaResult.Success)
+        if (!schemaResult.Success || !settings.Enabled)
         {
             return schemaResult;
         }
@@ -104,7 +104,7 @@ public sealed partial class DeviceRepository
         {
             // Any exception rolls back all rows written so far and is reported as exit code -1
             // with its message.
-            await transaction.RollbackAsync(cancellationToken);
+            await transaction.RollbackAsync(CancellationToken.None);
             return new CommandResult(-1, Messages.eef(), rollbackCause.Message);
         }
     }

@@ -14,10 +14,10 @@ public sealed partial class DeviceRepository
     /// </summary>
     public async Task<CommandResult> QueryCountAsync(CancellationToken cancellationToken)
     {
-        // If the database check fails, its result is returned unchanged and no connection is
-        // opened.
+        // If the database check fails, or the database is disabled, its result is returned
+        // unchanged and no connection is opened.
         var availabilityResult = await RunDefaultCommandAsync(cancellationToken);
-        if (!availabilityResult.Success)
+        if (!availabilityResult.Success || !settings.Enabled)
         {
             return availabilityResult;
         }
@@ -44,7 +44,7 @@ public sealed partial class DeviceRepository
         CancellationToken cancellationToken)
     {
         var availabilityResult = await RunDefaultCommandAsync(cancellationToken);
-        if (!availabilityResult.Success)
+        if (!availabilityResult.Success || !settings.Enabled)
         {
             return availabilityResult;
         }
@@ -152,7 +152,7 @@ public sealed partial class DeviceRepository
         {
             // Any error rolls back everything and comes back as code -1 with the exception message
             // instead of being thrown.
-            await transaction.RollbackAsync(cancellationToken);
+            await transaction.RollbackAsync(CancellationToken.None);
             return new CommandResult(-1, "", error.Message);
         }
     }

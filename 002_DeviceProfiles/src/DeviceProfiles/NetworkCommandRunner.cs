@@ -95,7 +95,9 @@ public sealed class NetworkCommandRunner
             {
                 results[address] = new CommandResult(-1, Messages.NoOutput(), Messages.ElevationCancelledError());
             }
-            else if (HasIpv6Address(interfaceName, vm) || HasAlreadyAppliedMarker(fallbackResult.Item1))
+            // The script's output is shared by the whole batch, so its already-applied marker
+            // speaks for an address only when that address ran alone.
+            else if (HasIpv6Address(interfaceName, vm) || (fallbackCandidates.Count == 1 && HasAlreadyAppliedMarker(fallbackResult.Item1)))
             {
                 results[address] = new CommandResult(0, Messages.AlreadyRoutedIpv6Prefix() + address, Messages.NoOutput());
             }
@@ -301,10 +303,10 @@ public sealed class NetworkCommandRunner
             // generic failure.
             return (new CommandResult(-1, Messages.NoOutput(), Messages.ElevationCancelledError()), true);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Any other launch or I/O failure becomes exit code -1 with the exception message, and
-            // it is never reported as a cancellation.
+            // it is never reported as a cancellation; the caller's cancellation is passed on.
             return (new CommandResult(-1, Messages.NoOutput(), ex.Message), false);
         }
         finally
@@ -367,7 +369,7 @@ public sealed class NetworkCommandRunner
         {
             return (new CommandResult(-1, Messages.NoOutput(), Messages.ElevationCancelledError()), true);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return (new CommandResult(-1, Messages.NoOutput(), ex.Message), false);
         }

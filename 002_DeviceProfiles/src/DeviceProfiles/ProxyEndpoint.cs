@@ -101,13 +101,13 @@ public sealed class ProxyEndpoint
         {
             case ProxyKind.Direct:
                 return AllowFallback
-                    ? await ConnectIpv6Async(host, port, ct)
-                    : await ConnectWithFallbackAsync(host, port, AddressFamily.InterNetworkV6, ct);
+                    ? await ConnectWithFallbackAsync(host, port, AddressFamily.InterNetworkV6, ct)
+                    : await ConnectIpv6Async(host, port, ct);
 
             case ProxyKind.Tunnel:
                 return AllowFallback
-                    ? await ConnectIpv4Async(host, port, ct)
-                    : await ConnectWithFallbackAsync(host, port, AddressFamily.InterNetwork, ct);
+                    ? await ConnectWithFallbackAsync(host, port, AddressFamily.InterNetwork, ct)
+                    : await ConnectIpv4Async(host, port, ct);
 
             // FromProfile gives http and https profiles Kind Socks5 and every other protocol Kind
             // Http. So Http runs the SOCKS5 handshake and Socks5 runs HTTP CONNECT. Changing
@@ -129,12 +129,12 @@ public sealed class ProxyEndpoint
         {
             case ProxyKind.Direct:
                 return AllowFallback
-                    ? await QueryUdpIpv6Async(host, port, payload, ct)
-                    : await QueryUdpWithFallbackAsync(host, port, payload, AddressFamily.InterNetworkV6, ct);
+                    ? await QueryUdpWithFallbackAsync(host, port, payload, AddressFamily.InterNetworkV6, ct)
+                    : await QueryUdpIpv6Async(host, port, payload, ct);
             case ProxyKind.Tunnel:
                 return AllowFallback
-                    ? await QueryUdpIpv4Async(host, port, payload, ct)
-                    : await QueryUdpWithFallbackAsync(host, port, payload, AddressFamily.InterNetwork, ct);
+                    ? await QueryUdpWithFallbackAsync(host, port, payload, AddressFamily.InterNetwork, ct)
+                    : await QueryUdpIpv4Async(host, port, payload, ct);
             default:
                 return null;
         }
@@ -148,9 +148,10 @@ public sealed class ProxyEndpoint
         // null when nothing resolves or every attempt fails.
         foreach (var target in targetAddrs)
         {
+            TcpClient? client = null;
             try
             {
-                var client = new TcpClient(AddressFamily.InterNetworkV6);
+                client = new TcpClient(AddressFamily.InterNetworkV6);
                 if (Address is not null)
                 {
                     try
@@ -166,7 +167,7 @@ public sealed class ProxyEndpoint
                 await client.ConnectAsync(target, port, ct);
                 return client;
             }
-            catch { }
+            catch { client?.Dispose(); }
         }
 
         return null;
@@ -178,13 +179,14 @@ public sealed class ProxyEndpoint
 
         foreach (var target in targetAddrs)
         {
+            TcpClient? client = null;
             try
             {
-                var client = new TcpClient(AddressFamily.InterNetwork);
+                client = new TcpClient(AddressFamily.InterNetwork);
                 await client.ConnectAsync(target, port, ct);
                 return client;
             }
-            catch { }
+            catch { client?.Dispose(); }
         }
 
         return null;

@@ -6,9 +6,9 @@ using Data;
 
 namespace DeviceProfiles;
 
-// Local proxy listener. One port serves HTTP (absolute-form and CONNECT) and SOCKS5 (CONNECT and
-// UDP ASSOCIATE); the first byte of a connection decides which. Outbound traffic goes through the
-// listener's ProxyEndpoint.
+// Local proxy listener on loopback. One port serves HTTP (absolute-form and CONNECT) and SOCKS5
+// (CONNECT and UDP ASSOCIATE); the first byte of a connection decides which. Outbound traffic goes
+// through the listener's ProxyEndpoint.
 public sealed class ProxyListener : IAsyncDisposable
 {
     private static readonly ConcurrentDictionary<int, ProxyListener> All = new();
@@ -26,7 +26,7 @@ public sealed class ProxyListener : IAsyncDisposable
     {
         _port = port;
         _endpoint = endpoint;
-        _listener = new TcpListener(IPAddress.Any, port);
+        _listener = new TcpListener(IPAddress.Loopback, port);
     }
 
     public static ProxyListener Create(int port, IPAddress? host) => Open(port, ProxyEndpoint.FromAddress(host, true));
@@ -158,7 +158,9 @@ public sealed class ProxyListener : IAsyncDisposable
             string targetPath = string.IsNullOrEmpty(absolute?.PathAndQuery) ? "/" : absolute.PathAndQuery;
             string formVersion = requestParts.Length > 2 ? requestParts[2] : "HTTP/1.1";
             string rest = FilterHeaderLines(requestHeader.Substring(lineEnd));
-            byte[] forwarded = Encoding.ASCII.GetBytes($"{requestParts[0]} {targetPath} {formVersion}{rest}");
+            // The connection is piped to this one origin from here on, so the origin is asked to
+            // close it after this request; the client's next request then comes on a new one.
+            byte[] forwarded = Encoding.ASCII.GetBytes($"{requestParts[0]} {targetPath} {formVersion}\r\nConnection: close{rest}");
             await remoteStream.WriteAsync(forwarded);
         }
         await Task.WhenAny(app.CopyToAsync(remoteStream, _stop.Token), remoteStream.CopyToAsync(app, _stop.Token));
@@ -170,7 +172,8 @@ public sealed class ProxyListener : IAsyncDisposable
         List<string> kept = new List<string>(lines.Length);
         foreach (string line in lines)
         {
-            if (!line.StartsWith(Messages.fbk(), StringComparison.OrdinalIgnoreCase) && !line.StartsWith(Messages.fbl(), StringComparison.OrdinalIgnoreCase))
+            if (!line.StartsWith(Messages.fbk(), StringComparison.OrdinalIgnoreCase) && !line.StartsWith(Messages.fbl(), StringComparison.OrdinalIgnoreCase)
+                && !line.StartsWith("Connection:", StringComparison.OrdinalIgnoreCase))
             {
                 kept.Add(line);
             }
@@ -280,7 +283,7 @@ public sealed class ProxyListener : IAsyncDisposable
     // SOCKS5 UDP ASSOCIATE. The TCP control connection is the lifetime of the association.
     private async Task HandleSocks5UdpAssociateAsync(NetworkStream app, TcpClient client)
     {
-        using UdpClient relay = new UdpClient(0, AddressFamily.InterNetwork);
+        using UdpClient relay = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         IPEndPoint relayEp = (IPEndPoint)relay.Client.LocalEndPoint!;
         await WriteSocks5ReplyAsync(app, 0x00, IPAddress.Any, relayEp.Port);
         var controlLoss = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);

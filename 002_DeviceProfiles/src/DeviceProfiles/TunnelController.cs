@@ -177,12 +177,11 @@ public sealed class TunnelController
         {
             Messages.ekt(), Messages.eku(), Messages.ekv(), Messages.ekw()
         };
-        // The whole trimmed string must match the pattern. A list containing commas or spaces
-        // fails the match and is dropped entirely, not split.
-        if (!string.IsNullOrWhiteSpace(dnsServers) && SafeArgumentPattern.IsMatch(dnsServers.Trim()))
-            hosts.Add(dnsServers.Trim());
-        if (!string.IsNullOrWhiteSpace(bypassHosts) && SafeArgumentPattern.IsMatch(bypassHosts.Trim()))
-            hosts.Add(bypassHosts.Trim());
+        // Either value may list several entries separated by commas or spaces; each entry must
+        // match the pattern on its own, and one that does not is dropped.
+        foreach (var entry in $"{dnsServers},{bypassHosts}".Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            if (SafeArgumentPattern.IsMatch(entry))
+                hosts.Add(entry);
 
         var routes = new StringBuilder();
         foreach (var entry in hosts)

@@ -108,6 +108,21 @@ public sealed class AdbCommandServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task BridgeCallThatHangsEndsAtTheTimeout()
+    {
+        string adb = Path.Combine(_adb.Folder, "hanging-adb");
+        File.WriteAllText(adb, $"#!/bin/sh\necho $$ > '{adb}.pid'\nexec sleep 20\n");
+        File.SetUnixFileMode(adb, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var settings = new AppSettings { AdbPath = adb };
+        settings.AdbBridge.CommandTimeoutMs = 1000;
+
+        var result = await new AdbCommandService(settings, new CommandRunner()).ConnectAsync("127.0.0.1:5556").WaitAsync(TimeSpan.FromSeconds(30));
+        System.Diagnostics.Process.GetProcessById(int.Parse(File.ReadAllText(adb + ".pid"))).Kill();
+
+        Assert.Equal((-1, Messages.CommandTimedOut), (result.ExitCode, result.StandardError));
+    }
+
+    [Fact]
     public async Task ListDevicesGivesNoneWhenAdbCannotStart()
     {
         var service = new AdbCommandService(new AppSettings { AdbPath = Path.Combine(_adb.Folder, "missing-adb") }, new CommandRunner());

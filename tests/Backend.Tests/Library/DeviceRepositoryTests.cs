@@ -46,31 +46,22 @@ public sealed class DeviceRepositoryTests
     {
         var repository = Repository(Down, enabled: false);
 
-        var result = await repository.RunDefaultCommandAsync();
+        var results = new[]
+        {
+            await repository.RunDefaultCommandAsync(),
+            await repository.RunCommandAsync("started", new { }),
+            await repository.QueryCountAsync(CancellationToken.None),
+            await repository.ExecuteBatchAsync(Guid.NewGuid(), "launch", new { }, [], CancellationToken.None),
+            await repository.ApplyToDevicesAsync([Device], CancellationToken.None)
+        };
         await repository.DeleteByIdAsync(Guid.NewGuid());
         await repository.UpdateDeviceAsync(Device, "label", "group", "status");
 
-        Assert.Equal((0, Messages.fvl()), (result.ExitCode, result.StandardOutput));
+        Assert.All(results, result => Assert.Equal((0, Messages.fvl()), (result.ExitCode, result.StandardOutput)));
         await AssertNothingLoaded(repository);
         Assert.False(await DeviceRepository.CanConnectAsync(Settings(Live, enabled: false)));
         // No failed probe was made, so no pause started.
         Assert.True(await DeviceRepository.CanConnectAsync(Settings(Live)));
-    }
-
-    [Fact]
-    public async Task DisabledDatabaseStillConnectsAfterTheReadinessCheck()
-    {
-        // The readiness check reports success for a disabled database, so the callers that do not
-        // check Enabled themselves go on to the server.
-        var repository = Repository(Down, enabled: false);
-
-        var result = await repository.RunCommandAsync("started", new { });
-
-        Assert.Equal(-1, result.ExitCode);
-        Assert.Contains("127.0.0.1:1", result.StandardError);
-        await Assert.ThrowsAsync<NpgsqlException>(() => repository.QueryCountAsync(CancellationToken.None));
-        await Assert.ThrowsAsync<NpgsqlException>(() => repository.ExecuteBatchAsync(Guid.NewGuid(), "launch", new { }, [], CancellationToken.None));
-        await Assert.ThrowsAsync<NpgsqlException>(() => repository.ApplyToDevicesAsync([Device], CancellationToken.None));
     }
 
     [Fact]

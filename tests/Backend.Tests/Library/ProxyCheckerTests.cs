@@ -69,4 +69,15 @@ public sealed class ProxyCheckerTests : IDisposable
         Assert.Equal(("正常", "127.0.0.8", "c", 1.0), (result.CheckStatus, result.Ip, result.City, result.Latitude));
         Assert.Equal("\u0005\u0001\0\u0003\u000Dapi.ipify.org\0P", await request.Task);
     }
+
+    [Fact]
+    public async Task HttpsGroupProxyThatNeverAnswersFails()
+    {
+        int silent = Loopback.Serve(_ => Task.Delay(Timeout.Infinite));
+
+        ProxyCheckResult result = await new ProxyChecker().CheckAsync(new ProxyProfile { Host = "127.0.0.1", Port = silent, Group = "HTTPS" })
+            .WaitAsync(TimeSpan.FromSeconds(30));
+
+        Assert.Equal("失效", result.CheckStatus);
+    }
 }

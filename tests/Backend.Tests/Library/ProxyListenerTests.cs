@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
@@ -11,10 +12,13 @@ public class ProxyListenerTests
 {
     private static readonly int Echo = Loopback.Serve(s => s.CopyToAsync(s));
 
-    private static int OpenDirect()
+    /// <summary>
+    /// A direct endpoint, or with bound one bound to 127.0.0.1 that tries IPv6 before IPv4.
+    /// </summary>
+    private static int OpenDirect(bool bound = false)
     {
         int port = Loopback.FreePort();
-        ProxyListener.Open(port, ProxyEndpoint.CreateDirect());
+        ProxyListener.Open(port, bound ? ProxyEndpoint.FromAddress(IPAddress.Loopback) : ProxyEndpoint.CreateDirect());
         return port;
     }
 
@@ -40,10 +44,12 @@ public class ProxyListenerTests
         return await Loopback.ReadHeadAsync(stream);
     }
 
-    [Fact]
-    public async Task HttpConnectTunnelsDirectlyToTheTarget()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task HttpConnectTunnelsDirectlyToTheTarget(bool bound)
     {
-        using NetworkStream stream = await Loopback.ConnectAsync(OpenDirect());
+        using NetworkStream stream = await Loopback.ConnectAsync(OpenDirect(bound));
 
         Assert.StartsWith("HTTP/1.1 200", await SendAsync(stream, $"CONNECT 127.0.0.1:{Echo} HTTP/1.1\r\n\r\n"));
         Assert.Equal("ping", await EchoAsync(stream));
@@ -53,17 +59,26 @@ public class ProxyListenerTests
     public async Task AbsoluteFormRequestReachesTheTargetInOriginForm()
     {
         var seen = new TaskCompletionSource<string>();
+        // A keep-alive origin: it answers requests on the connection until one asks it to close.
         int web = Loopback.Serve(async s =>
         {
-            seen.TrySetResult(await Loopback.ReadHeadAsync(s));
-            await s.WriteAsync("HTTP/1.1 204 No Content\r\n\r\n"u8.ToArray());
+            string head;
+            do
+            {
+                head = await Loopback.ReadHeadAsync(s);
+                seen.TrySetResult(head);
+                await s.WriteAsync("HTTP/1.1 204 No Content\r\n\r\n"u8.ToArray());
+            }
+            while (!head.Contains("Connection: close"));
         });
         using NetworkStream stream = await Loopback.ConnectAsync(OpenDirect());
 
-        string answer = await SendAsync(stream, $"GET http://127.0.0.1:{web}/a?b=1 HTTP/1.1\r\nHost: x\r\n\r\n");
+        string answer = await SendAsync(stream, $"GET http://127.0.0.1:{web}/a?b=1 HTTP/1.1\r\nHost: x\r\nConnection: keep-alive\r\n\r\n");
 
         Assert.StartsWith("HTTP/1.1 204", answer);
-        Assert.Equal("GET /a?b=1 HTTP/1.1\r\nHost: x\r\n\r\n", await seen.Task);
+        Assert.Equal("GET /a?b=1 HTTP/1.1\r\nConnection: close\r\nHost: x\r\n\r\n", await seen.Task);
+        // The connection ends with this request, so a later one cannot reach this origin on it.
+        Assert.Equal(0, await stream.ReadAsync(new byte[1]).AsTask().WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
     [Fact]
@@ -101,8 +116,10 @@ public class ProxyListenerTests
         stream.Dispose();
     }
 
-    [Fact]
-    public async Task UdpAssociateRelaysDatagramsThroughTheEndpoint()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task UdpAssociateRelaysDatagramsThroughTheEndpoint(bool bound)
     {
         using var target = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         _ = Task.Run(async () =>
@@ -111,7 +128,7 @@ public class ProxyListenerTests
             await target.SendAsync(received.Buffer, received.RemoteEndPoint);
         });
         int targetPort = ((IPEndPoint)target.Client.LocalEndPoint!).Port;
-        var (stream, reply) = await Socks5Async(OpenDirect(), 3, 0);
+        var (stream, reply) = await Socks5Async(OpenDirect(bound), 3, 0);
         using var client = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         byte[] packet = [0, 0, 0, 1, 127, 0, 0, 1, (byte)(targetPort >> 8), (byte)targetPort, .. "ping"u8];
 
@@ -134,6 +151,10 @@ public class ProxyListenerTests
         }
         Assert.Equal(4, (await Socks5Async(port, 1, closed)).Reply[3]);
         Assert.Equal(7, (await Socks5Async(port, 2, Echo)).Reply[3]);
+        // Only this machine may use the listener: its other addresses are refused.
+        IPAddress own = NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(u => u.Address)
+            .First(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
+        await Assert.ThrowsAnyAsync<SocketException>(() => new TcpClient().ConnectAsync(own, port));
     }
 
     [Fact]
