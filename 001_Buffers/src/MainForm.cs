@@ -152,6 +152,9 @@ internal sealed class MainForm : Form
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(StringDecoder.DecodedString97()).Click += delegate { EnsureBundledApp(); };
         menu.Items.Add(StringDecoder.DecodedString98()).Click += delegate { ConfirmAndRunCommand(); };
+        // Each click builds a new menu, so it is disposed once closed, after the clicked item's
+        // handler has run.
+        menu.Closed += delegate { menu.BeginInvoke(new Action(menu.Dispose)); };
         menu.Show(Cursor.Position);
     }
 
@@ -235,6 +238,7 @@ internal sealed class MainForm : Form
         foreach (var (label, source, destination) in entries)
             menu.Items.Add(label).Click += async delegate { await ApplyPresetAsync(source, destination); };
 
+        menu.Closed += delegate { menu.BeginInvoke(new Action(menu.Dispose)); };
         menu.Show(Cursor.Position);
     }
 
@@ -330,6 +334,7 @@ internal sealed class MainForm : Form
 
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(StringDecoder.DecodedString116()).Enabled = false;
+        menu.Closed += delegate { menu.BeginInvoke(new Action(menu.Dispose)); };
         menu.Show(Cursor.Position);
     }
 
@@ -429,10 +434,20 @@ internal sealed class MainForm : Form
             return;
 
         SetStatus(StringDecoder.DecodedString279() + Path.GetFileName(filePath) + StringDecoder.DecodedString280());
-        var (exitCode, output, error) = await _client.RunAsync(
-            StringDecoder.DecodedString281() + filePath + StringDecoder.DecodedString282(),
-            180000,
-            _cts.Token);
+        int exitCode;
+        string output, error;
+        // Closing the window cancels a running install; there is nothing left to report then.
+        try
+        {
+            (exitCode, output, error) = await _client.RunAsync(
+                StringDecoder.DecodedString281() + filePath + StringDecoder.DecodedString282(),
+                180000,
+                _cts.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
         // Success needs both a zero exit code and the marker text in either stream, since the
         // marker may be written to either output.
         var succeeded = exitCode == 0
