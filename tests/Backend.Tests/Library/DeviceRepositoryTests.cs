@@ -1,4 +1,5 @@
 using AndroidVmController.Models;
+using AndroidVmController.Services;
 using Data;
 using DeviceProfiles;
 using Npgsql;
@@ -22,14 +23,7 @@ public sealed class DeviceRepositoryTests
     public async Task UnreachableServerFailsEveryCallThenPausesTheProbe()
     {
         var repository = Repository(Down);
-        var results = new[]
-        {
-            await repository.RunDefaultCommandAsync(),
-            await repository.RunCommandAsync("started", new { }),
-            await repository.QueryCountAsync(CancellationToken.None),
-            await repository.ExecuteBatchAsync(Guid.NewGuid(), "launch", new { }, [], CancellationToken.None),
-            await repository.ApplyToDevicesAsync([Device], CancellationToken.None)
-        };
+        var results = await RunEachCommand(repository);
         await repository.DeleteByIdAsync(Guid.NewGuid());
         await repository.UpdateDeviceAsync(Device, "label", "group", "status");
 
@@ -46,14 +40,7 @@ public sealed class DeviceRepositoryTests
     {
         var repository = Repository(Down, enabled: false);
 
-        var results = new[]
-        {
-            await repository.RunDefaultCommandAsync(),
-            await repository.RunCommandAsync("started", new { }),
-            await repository.QueryCountAsync(CancellationToken.None),
-            await repository.ExecuteBatchAsync(Guid.NewGuid(), "launch", new { }, [], CancellationToken.None),
-            await repository.ApplyToDevicesAsync([Device], CancellationToken.None)
-        };
+        var results = await RunEachCommand(repository);
         await repository.DeleteByIdAsync(Guid.NewGuid());
         await repository.UpdateDeviceAsync(Device, "label", "group", "status");
 
@@ -91,6 +78,15 @@ public sealed class DeviceRepositoryTests
 
         await AssertNothingLoaded(repository);
     }
+
+    private static async Task<CommandResult[]> RunEachCommand(DeviceRepository repository) => new[]
+    {
+        await repository.RunDefaultCommandAsync(),
+        await repository.RunCommandAsync("started", new { }),
+        await repository.QueryCountAsync(CancellationToken.None),
+        await repository.ExecuteBatchAsync(Guid.NewGuid(), "launch", new { }, [], CancellationToken.None),
+        await repository.ApplyToDevicesAsync([Device], CancellationToken.None)
+    };
 
     private static async Task AssertNothingLoaded(DeviceRepository repository)
     {
