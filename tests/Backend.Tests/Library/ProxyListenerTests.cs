@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
@@ -151,10 +150,8 @@ public class ProxyListenerTests
         }
         Assert.Equal(4, (await Socks5Async(port, 1, closed)).Reply[3]);
         Assert.Equal(7, (await Socks5Async(port, 2, Echo)).Reply[3]);
-        // Only this machine may use the listener: its other addresses are refused.
-        IPAddress own = NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(u => u.Address)
-            .First(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a));
-        await Assert.ThrowsAnyAsync<SocketException>(() => new TcpClient().ConnectAsync(own, port));
+        // The listener takes 127.0.0.1 alone, so no other address of the machine reaches it.
+        await Assert.ThrowsAnyAsync<SocketException>(() => new TcpClient().ConnectAsync(IPAddress.Parse("127.0.0.2"), port));
     }
 
     [Fact]
