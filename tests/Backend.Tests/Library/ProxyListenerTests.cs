@@ -12,7 +12,7 @@ public class ProxyListenerTests
     private static readonly int Echo = Loopback.Serve(s => s.CopyToAsync(s));
 
     /// <summary>
-    /// A direct endpoint, or with bound one bound to 127.0.0.1 that tries IPv6 before IPv4.
+    /// A direct endpoint; with bound, one bound to 127.0.0.1 that tries IPv6 before IPv4.
     /// </summary>
     private static int OpenDirect(bool bound = false)
     {
