@@ -61,15 +61,15 @@ public sealed partial class AdbCommandService
 
     public async Task<CommandResult> InstallApkAsync(string? serial, string apkPath, CancellationToken cancellationToken = default)
     {
-        // A blank serial gives no level query, so 28 is used even when an online device would be
-        // resolved below.
-        var apiLevel = await GetApiLevelAsync(serial, cancellationToken) ?? 28;
-        var launchResult = await LdPlayerCli.LaunchAsync(_settings, _externalRunner, apkPath, apiLevel, cancellationToken);
-        // A non-null result from the launcher ends the install here, and the bridge install is
-        // skipped.
-        if (launchResult is not null)
+        // A blank serial gives no level query, so MaxClipSeconds is used even when an online device
+        // would be resolved below.
+        var apiLevel = await GetApiLevelAsync(serial, cancellationToken) ?? MediaProbe.MaxClipSeconds;
+        var checkResult = await MediaProbe.CheckClipLengthAsync(_settings, _externalRunner, apkPath, apiLevel, cancellationToken);
+        // A non-null result from the length check ends the install here, and the bridge install
+        // is skipped.
+        if (checkResult is not null)
         {
-            return launchResult;
+            return checkResult;
         }
 
         return await ExecuteAsync(() =>

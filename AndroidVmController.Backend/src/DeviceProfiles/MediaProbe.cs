@@ -6,12 +6,12 @@ using AndroidVmController.Services;
 
 namespace DeviceProfiles;
 
-public static class LdPlayerCli
+public static class MediaProbe
 {
-    public const int DefaultIndex = 28;
+    public const int MaxClipSeconds = 28;
 
     /// <summary>ffmpeg 尋找順序：LdPlayer 資料夾 → LdConsole 所在目錄 → 常見安裝路徑。</summary>
-    public static string? ResolveConsolePath(AppSettings settings)
+    public static string? ResolveFfmpegPath(AppSettings settings)
     {
         var ldRoot = settings.LdPlayerRoot ?? string.Empty;
         var consoleDir = !string.IsNullOrWhiteSpace(settings.LdConsolePath)
@@ -31,9 +31,9 @@ public static class LdPlayerCli
             .FirstOrDefault(p => !string.IsNullOrWhiteSpace(p) && File.Exists(p));
     }
 
-    public static async Task<CommandResult?> LaunchAsync(
+    public static async Task<CommandResult?> CheckClipLengthAsync(
         AppSettings settings,
-        CommandRunner ldClient,
+        CommandRunner runner,
         string localFilePath,
         int maxSeconds,
         CancellationToken cancellationToken = default)
@@ -41,25 +41,25 @@ public static class LdPlayerCli
         if (string.IsNullOrWhiteSpace(localFilePath) || !File.Exists(localFilePath))
             return new CommandResult(-1, string.Empty, "找不到媒體檔：" + localFilePath);
 
-        var duration = await QueryInfoAsync(settings, ldClient, localFilePath, cancellationToken);
+        var media = await ProbeAsync(settings, runner, localFilePath, cancellationToken);
         // A clip passes when its length is unknown or at most maxSeconds. For example, with
         // maxSeconds 28, a 28-second clip passes and a 29-second clip is rejected.
-        if (duration.Index is int seconds && seconds > maxSeconds)
+        if (media.Seconds is int seconds && seconds > maxSeconds)
         {
             var name = Path.GetFileName(localFilePath);
-            var shown = string.IsNullOrWhiteSpace(duration.Name) ? name : duration.Name!;
-            var durText = string.IsNullOrWhiteSpace(duration.Path) ? string.Empty : " " + duration.Path;
+            var shown = string.IsNullOrWhiteSpace(media.Label) ? name : media.Label!;
+            var rangeText = string.IsNullOrWhiteSpace(media.TimeRange) ? string.Empty : " " + media.TimeRange;
             return new CommandResult(-1, string.Empty,
-                $"{shown}{durText}：長度 {seconds} 秒（{seconds}s）超過上限，需 ≤ {maxSeconds}s。"
+                $"{shown}{rangeText}：長度 {seconds} 秒（{seconds}s）超過上限，需 ≤ {maxSeconds}s。"
                 + "LDPlayer／多數 ADB 影片端點只接受 28 秒以內的片段，請到來源（例如 Photoshop 影格動畫）或剪輯軟體「另存新檔／匯出」成 28 秒以內的短片再載入。");
         }
         // Null means the clip may be loaded.
         return null;
     }
 
-    public static async Task<DeviceInfo> QueryInfoAsync(
+    public static async Task<MediaInfo> ProbeAsync(
         AppSettings settings,
-        CommandRunner ldClient,
+        CommandRunner runner,
         string localFilePath,
         CancellationToken cancellationToken = default)
     {
@@ -70,7 +70,7 @@ public static class LdPlayerCli
         }
         catch
         {
-            // An unusable path gives all-null info, which LaunchAsync treats as no objection.
+            // An unusable path gives all-null info, which CheckClipLengthAsync treats as no objection.
             return default;
         }
 
@@ -85,12 +85,12 @@ public static class LdPlayerCli
             return cached.Info;
         }
 
-        var ffmpeg = ResolveConsolePath(settings);
+        var ffmpeg = ResolveFfmpegPath(settings);
         // Without ffmpeg nothing is cached, so later calls search for it again.
         if (string.IsNullOrWhiteSpace(ffmpeg))
             return default;
 
-        var probe = await ldClient.RunAsync(
+        var probe = await runner.RunAsync(
                 ffmpeg,
                 "-hide_banner -i \"" + localFilePath + "\"",
                 cancellationToken);
@@ -98,18 +98,18 @@ public static class LdPlayerCli
         // ffmpeg prints input details to standard error, so both streams are joined before
         // matching.
         var output = probe.StandardOutput + "\n" + probe.StandardError;
-        int? totalSecs = null;
-        var m = DurationRegex.Match(output);
+        int? totalSeconds = null;
+        var durationMatch = DurationRegex.Match(output);
         // The length is hours, minutes and seconds summed; a fraction of a second is dropped.
-        if (m.Success)
-            totalSecs = int.Parse(m.Groups[1].Value) * 3600 + int.Parse(m.Groups[2].Value) * 60
-                + (int)double.Parse(m.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture);
+        if (durationMatch.Success)
+            totalSeconds = int.Parse(durationMatch.Groups[1].Value) * 3600 + int.Parse(durationMatch.Groups[2].Value) * 60
+                + (int)double.Parse(durationMatch.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture);
 
-        var m2 = DureationFileNameRegex.Match(output);
-        string? label = m2 is { Success: true } ? m2.Groups[1].Value : null;
+        var nameMatch = FileNameRegex.Match(output);
+        string? label = nameMatch.Success ? nameMatch.Groups[1].Value : null;
 
-        var crop = CropHintRegex.Match(output);
-        var result = new DeviceInfo(totalSecs, label, crop is { Success: true } ? crop.Groups[1].Value : null);
+        var rangeMatch = TimeRangeRegex.Match(output);
+        var result = new MediaInfo(totalSeconds, label, rangeMatch.Success ? rangeMatch.Groups[1].Value : null);
         MediaProbeCache[resolvedFull] = new CacheEntry(info.Length, info.LastWriteTimeUtc, result);
         return result;
     }
@@ -121,21 +121,21 @@ public static class LdPlayerCli
         @"Duration:\s*(\d+):(\d+):(\d+(?:\.\d+)?)",
         RegexOptions.CultureInvariant);
 
-    private static readonly Regex DureationFileNameRegex = new(
+    private static readonly Regex FileNameRegex = new(
         @"^.+?/([^/]+):\s*$",
         RegexOptions.CultureInvariant);
 
-    private static readonly Regex CropHintRegex = new(
+    private static readonly Regex TimeRangeRegex = new(
         @"(\d+):(\d+):(\d+(?:\.\d+)?)-(\d+):(\d+):(\d+(?:\.\d+)?)",
         RegexOptions.CultureInvariant);
 
-    public readonly record struct DeviceInfo(
-        int? Index,
-        string? Name,
-        string? Path);
+    public readonly record struct MediaInfo(
+        int? Seconds,
+        string? Label,
+        string? TimeRange);
 
     private readonly record struct CacheEntry(
         long Length,
         DateTime LastWriteUtc,
-        DeviceInfo Info);
+        MediaInfo Info);
 }
