@@ -17,7 +17,7 @@ internal static partial class Program
         switch (action)
         {
             case "init":
-                WriteJson(ToFrontendResult(await repository.RunDefaultCommandAsync(CancellationToken.None)));
+                WriteJson(ToFrontendResult(await repository.InitializeDatabaseAsync(CancellationToken.None)));
                 break;
 
             case "count":
@@ -30,7 +30,7 @@ internal static partial class Program
 
             case "event":
                 JsonElement payload = JsonSerializer.Deserialize<JsonElement>(options.GetValueOrDefault("payload") ?? "{}");
-                WriteJson(ToFrontendResult(await repository.RunCommandAsync(options.GetValueOrDefault("name") ?? string.Empty, payload, CancellationToken.None)));
+                WriteJson(ToFrontendResult(await repository.RecordEventAsync(options.GetValueOrDefault("name") ?? string.Empty, payload, CancellationToken.None)));
                 break;
 
             default:

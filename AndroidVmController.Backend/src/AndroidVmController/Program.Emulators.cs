@@ -32,7 +32,7 @@ internal static partial class Program
             .ToList();
 
         object? sync = settings.Database.Enabled
-            ? ToFrontendResult(await new DeviceRepository(settings.Database).ApplyToDevicesAsync(devices, CancellationToken.None))
+            ? ToFrontendResult(await new DeviceRepository(settings.Database).SyncDevicesAsync(devices, CancellationToken.None))
             : null;
         WriteJson(new { devices, sync });
     }
@@ -77,7 +77,7 @@ internal static partial class Program
         }
 
         object? record = settings.Database.Enabled
-            ? ToFrontendResult(await new DeviceRepository(settings.Database).ExecuteBatchAsync(Guid.NewGuid(), action, result, items, CancellationToken.None))
+            ? ToFrontendResult(await new DeviceRepository(settings.Database).RecordBatchAsync(Guid.NewGuid(), action, result, items, CancellationToken.None))
             : null;
         WriteJson(new { result, record });
     }

@@ -13,7 +13,7 @@ public sealed partial class DeviceRepository
     /// Records a batch in one transaction: a summary row, a result row and an event per item, then
     /// a closing log entry.
     /// </summary>
-    public async Task<CommandResult> ExecuteBatchAsync(
+    public async Task<CommandResult> RecordBatchAsync(
         Guid batchId,
         string label,
         object payload,
@@ -22,7 +22,7 @@ public sealed partial class DeviceRepository
     {
         // This runs before any connection is opened, and its failed result is returned unchanged,
         // so nothing is written unless it succeeds. A disabled database passes it and is skipped.
-        var schemaResult = await RunDefaultCommandAsync(cancellationToken);
+        var schemaResult = await InitializeDatabaseAsync(cancellationToken);
         if (!schemaResult.Success || !settings.Enabled)
         {
             return schemaResult;

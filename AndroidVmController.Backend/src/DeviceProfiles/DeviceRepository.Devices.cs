@@ -16,7 +16,7 @@ public sealed partial class DeviceRepository
     {
         // If the database check fails, or the database is disabled, its result is returned
         // unchanged and no connection is opened.
-        var availabilityResult = await RunDefaultCommandAsync(cancellationToken);
+        var availabilityResult = await InitializeDatabaseAsync(cancellationToken);
         if (!availabilityResult.Success || !settings.Enabled)
         {
             return availabilityResult;
@@ -39,11 +39,11 @@ public sealed partial class DeviceRepository
     /// <summary>
     /// Upserts each device, then removes rows of the same providers that are no longer listed.
     /// </summary>
-    public async Task<CommandResult> ApplyToDevicesAsync(
+    public async Task<CommandResult> SyncDevicesAsync(
         IReadOnlyList<FrontendEmulatorDevice> devices,
         CancellationToken cancellationToken)
     {
-        var availabilityResult = await RunDefaultCommandAsync(cancellationToken);
+        var availabilityResult = await InitializeDatabaseAsync(cancellationToken);
         if (!availabilityResult.Success || !settings.Enabled)
         {
             return availabilityResult;

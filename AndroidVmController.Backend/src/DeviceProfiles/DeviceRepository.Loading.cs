@@ -7,7 +7,7 @@ using Data;
 namespace DeviceProfiles;
 
 /// <summary>
-/// PostgreSQL-bakporget implementasjon.
+/// Backed by PostgreSQL.
 /// </summary>
 public sealed partial class DeviceRepository
 {

@@ -1,15 +1,15 @@
-using npgsql = Npgsql;
-using npgsqlTypes = NpgsqlTypes;
 using System.Text.Json;
 using AndroidVmController.Models;
 using AndroidVmController.Services;
 using Data;
+using Npgsql;
+using NpgsqlTypes;
 
 namespace DeviceProfiles;
 
 public sealed partial class DeviceRepository
 {
-    public async Task<CommandResult> RunDefaultCommandAsync(CancellationToken cancellationToken = default)
+    public async Task<CommandResult> InitializeDatabaseAsync(CancellationToken cancellationToken = default)
     {
         if (!settings.Enabled)
         {
@@ -26,7 +26,7 @@ public sealed partial class DeviceRepository
         {
             // This runs before the connection below is opened.
             await EnsureDatabaseExistsAsync(cancellationToken);
-            await using npgsql.NpgsqlConnection connection = new npgsql.NpgsqlConnection(settings.ConnectionString);
+            await using NpgsqlConnection connection = new NpgsqlConnection(settings.ConnectionString);
             await connection.OpenAsync(cancellationToken);
             await using var command = connection.CreateCommand();
             command.CommandText = Messages.fvn();
@@ -58,7 +58,7 @@ public sealed partial class DeviceRepository
 
         try
         {
-            await using npgsql.NpgsqlConnection connection = new npgsql.NpgsqlConnection(settings.ConnectionString);
+            await using NpgsqlConnection connection = new NpgsqlConnection(settings.ConnectionString);
             await connection.OpenAsync(cancellationToken);
             await using var command = connection.CreateCommand();
             command.CommandText = Messages.fvp();
@@ -80,12 +80,12 @@ public sealed partial class DeviceRepository
         // Every update first re-runs the full readiness check, including the database and setup
         // steps. Unlike the other methods here, errors from the update statement itself reach the
         // caller.
-        if (!(await RunDefaultCommandAsync(cancellationToken)).Success)
+        if (!(await InitializeDatabaseAsync(cancellationToken)).Success)
         {
             return;
         }
 
-        await using npgsql.NpgsqlConnection connection = new npgsql.NpgsqlConnection(settings.ConnectionString);
+        await using NpgsqlConnection connection = new NpgsqlConnection(settings.ConnectionString);
         await connection.OpenAsync(cancellationToken);
         await using var command = connection.CreateCommand();
         command.CommandText = Messages.fvq();
@@ -96,11 +96,11 @@ public sealed partial class DeviceRepository
         await command.ExecuteNonQueryAsync(cancellationToken);
     }
 
-    public async Task<CommandResult> RunCommandAsync(string eventName, object eventPayload, CancellationToken cancellationToken = default)
+    public async Task<CommandResult> RecordEventAsync(string eventName, object eventPayload, CancellationToken cancellationToken = default)
     {
         // A failed readiness check is returned unchanged, with its own message, and so is the
         // disabled database's.
-        CommandResult ready = await RunDefaultCommandAsync(cancellationToken);
+        CommandResult ready = await InitializeDatabaseAsync(cancellationToken);
         if (!ready.Success || !settings.Enabled)
         {
             return ready;
@@ -108,7 +108,7 @@ public sealed partial class DeviceRepository
 
         try
         {
-            await using npgsql.NpgsqlConnection connection = new npgsql.NpgsqlConnection(settings.ConnectionString);
+            await using NpgsqlConnection connection = new NpgsqlConnection(settings.ConnectionString);
             await connection.OpenAsync(cancellationToken);
             await using var command = connection.CreateCommand();
             command.CommandText = Messages.fvt();
@@ -116,7 +116,7 @@ public sealed partial class DeviceRepository
             // Serialize<object> writes the payload's runtime type, so all its public properties
             // are stored. Typing the parameter as Jsonb makes the server take the string as JSON
             // rather than text.
-            command.Parameters.Add(Messages.fez(), npgsqlTypes.NpgsqlDbType.Jsonb).Value = JsonSerializer.Serialize<object>(eventPayload, jsonOptions);
+            command.Parameters.Add(Messages.fez(), NpgsqlDbType.Jsonb).Value = JsonSerializer.Serialize<object>(eventPayload, jsonOptions);
             await command.ExecuteNonQueryAsync(cancellationToken);
             return new CommandResult(0, Messages.fvu() + eventName + Messages.fvv(), Messages.eef());
         }

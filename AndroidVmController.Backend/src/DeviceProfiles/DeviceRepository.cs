@@ -115,7 +115,7 @@ public sealed partial class DeviceRepository
         }
 
         await using var createCommand = connection.CreateCommand();
-        createCommand.CommandText = $"CREATE DATABASE {EscapeValue(targetDatabase)};";
+        createCommand.CommandText = $"CREATE DATABASE {QuoteIdentifier(targetDatabase)};";
         // If another creator acts between the check and this command, PostgreSQL raises 42P04 or
         // 23505, and both count as success.
         try
@@ -132,7 +132,7 @@ public sealed partial class DeviceRepository
         return $"{device.Provider}{Messages.efx()}{device.Index}";
     }
 
-    private static string EscapeValue(string value)
+    private static string QuoteIdentifier(string value)
     {
         return Messages.enm() + value.Replace(Messages.enm(), Messages.eou()) + Messages.enm();
     }

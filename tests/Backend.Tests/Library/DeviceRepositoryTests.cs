@@ -57,8 +57,8 @@ public sealed class DeviceRepositoryTests
         string name = "repo_" + Guid.NewGuid().ToString("N");
         var repository = Repository(Live + ";Database=" + name);
 
-        var first = await repository.RunDefaultCommandAsync();
-        var second = await repository.RunDefaultCommandAsync();
+        var first = await repository.InitializeDatabaseAsync();
+        var second = await repository.InitializeDatabaseAsync();
 
         // The name is matched inside the created one, as the quoting around it is a hidden text.
         await using var connection = new NpgsqlConnection(Live);
@@ -81,11 +81,11 @@ public sealed class DeviceRepositoryTests
 
     private static async Task<CommandResult[]> RunEachCommand(DeviceRepository repository) => new[]
     {
-        await repository.RunDefaultCommandAsync(),
-        await repository.RunCommandAsync("started", new { }),
+        await repository.InitializeDatabaseAsync(),
+        await repository.RecordEventAsync("started", new { }),
         await repository.QueryCountAsync(CancellationToken.None),
-        await repository.ExecuteBatchAsync(Guid.NewGuid(), "launch", new { }, [], CancellationToken.None),
-        await repository.ApplyToDevicesAsync([Device], CancellationToken.None)
+        await repository.RecordBatchAsync(Guid.NewGuid(), "launch", new { }, [], CancellationToken.None),
+        await repository.SyncDevicesAsync([Device], CancellationToken.None)
     };
 
     private static async Task AssertNothingLoaded(DeviceRepository repository)
