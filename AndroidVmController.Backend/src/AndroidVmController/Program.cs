@@ -135,7 +135,7 @@ internal static partial class Program
             }
 
             await vmService.LaunchByIndex(currentIndex, CancellationToken.None);
-            await vmService.IsRunningIndex(currentIndex, CancellationToken.None);
+            await vmService.IsRunningByIndex(currentIndex, CancellationToken.None);
             CommandResult result = await vmService.DeleteByIndex(currentIndex, CancellationToken.None);
 
             if (result.Success)
@@ -187,14 +187,14 @@ internal static partial class Program
         }
 
         LdPlayerConsole vmService = new(settings, new CommandRunner());
-        rule.baseName = DeriveImportName(sourcePath);
+        rule.BaseName = DeriveImportName(sourcePath);
 
         int nameCount = (await vmService.ListDevices(CancellationToken.None)).Count(rule.MatchesBaseName) + 1;
-        rule.newName = nameCount != 1
-            ? $"{rule.baseName}{Data.Messages.feg()}{nameCount}"
-            : rule.baseName;
+        rule.NewName = nameCount != 1
+            ? $"{rule.BaseName}{Data.Messages.feg()}{nameCount}"
+            : rule.BaseName;
 
-        await vmService.LaunchByName(rule.newName, CancellationToken.None);
+        await vmService.CreateByName(rule.NewName, CancellationToken.None);
 
         IReadOnlyList<DeviceSpoofProfile> devices = await vmService.ListDevices(CancellationToken.None);
         DeviceSpoofProfile? matchedVm = devices.FirstOrDefault(rule.MatchesNewName);
@@ -203,11 +203,11 @@ internal static partial class Program
             return ToFrontendResult(new CommandResult(
                 -1,
                 logBuilder.ToString(),
-                Data.Messages.fgi() + rule.newName + Data.Messages.fgj()));
+                Data.Messages.fgi() + rule.NewName + Data.Messages.fgj()));
         }
 
-        CommandResult restoreResult = await vmService.CopyDevice(matchedVm.GetSlotIndex(), sourcePath, CancellationToken.None);
-        logBuilder.AppendLine($"{Data.Messages.fgk()}{rule.newName}{Data.Messages.fgl()}{matchedVm.GetSlotIndex()}{Data.Messages.fgm()}{restoreResult.ExitCode}");
+        CommandResult restoreResult = await vmService.RestoreByIndex(matchedVm.GetSlotIndex(), sourcePath, CancellationToken.None);
+        logBuilder.AppendLine($"{Data.Messages.fgk()}{rule.NewName}{Data.Messages.fgl()}{matchedVm.GetSlotIndex()}{Data.Messages.fgm()}{restoreResult.ExitCode}");
         if (!restoreResult.Success)
         {
             return ToFrontendResult(new CommandResult(
@@ -216,8 +216,8 @@ internal static partial class Program
                 restoreResult.StandardError));
         }
 
-        CommandResult renameResult = await vmService.ExecuteWithStringArg(matchedVm.GetSlotIndex(), rule.newName, CancellationToken.None);
-        logBuilder.AppendLine($"{Data.Messages.fgn()}{rule.newName}{Data.Messages.fgo()}{renameResult.ExitCode}");
+        CommandResult renameResult = await vmService.RenameByIndex(matchedVm.GetSlotIndex(), rule.NewName, CancellationToken.None);
+        logBuilder.AppendLine($"{Data.Messages.fgn()}{rule.NewName}{Data.Messages.fgo()}{renameResult.ExitCode}");
 
         return ToFrontendResult(new CommandResult(0, logBuilder.ToString().TrimEnd(), renameResult.StandardError));
     }

@@ -7,8 +7,8 @@ namespace AndroidVmController.Models;
 /// </summary>
 public sealed class RenameRule
 {
-    public string baseName = string.Empty;
-    public string newName = string.Empty;
+    public string BaseName { get; set; } = string.Empty;
+    public string NewName { get; set; } = string.Empty;
 
     /// <summary>
     /// True for the base name itself and for the numbered names this rule gives (base, separator, number).
@@ -16,17 +16,17 @@ public sealed class RenameRule
     public bool MatchesBaseName(DeviceSpoofProfile device)
     {
         var label = device.GetLabel();
-        if (string.Equals(label, baseName, StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(label, BaseName, StringComparison.OrdinalIgnoreCase))
         {
             return true;
         }
 
-        var prefix = baseName + Messages.feg();
+        var prefix = BaseName + Messages.feg();
         return label.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && int.TryParse(label[prefix.Length..], out _);
     }
 
     public bool MatchesNewName(DeviceSpoofProfile device)
     {
-        return string.Equals(device.GetLabel(), newName, StringComparison.OrdinalIgnoreCase);
+        return string.Equals(device.GetLabel(), NewName, StringComparison.OrdinalIgnoreCase);
     }
 }

@@ -54,10 +54,10 @@ public sealed class LdPlayerConsole : IEmulatorController
     /// <summary>
     /// Makes a new VM with the given name ("add --name").
     /// </summary>
-    public Task<CommandResult> LaunchByName(string name, CancellationToken cancellationToken)
+    public Task<CommandResult> CreateByName(string name, CancellationToken cancellationToken)
         => RunAsync($"add --name \"{name}\"", cancellationToken);
 
-    public async Task<bool> IsRunningIndex(int index, CancellationToken cancellationToken)
+    public async Task<bool> IsRunningByIndex(int index, CancellationToken cancellationToken)
         => (await RunAsync($"isrunning --index {index}", cancellationToken)).StandardOutput.Trim() == "running";
 
     public Task<CommandResult> DeleteByIndex(int index, CancellationToken cancellationToken)
@@ -66,13 +66,13 @@ public sealed class LdPlayerConsole : IEmulatorController
     /// <summary>
     /// Restores a backup file into the VM ("restore").
     /// </summary>
-    public Task<CommandResult> CopyDevice(int index, string file, CancellationToken cancellationToken)
+    public Task<CommandResult> RestoreByIndex(int index, string file, CancellationToken cancellationToken)
         => RunAsync($"restore --index {index} --file \"{file}\"", cancellationToken);
 
     /// <summary>
     /// Renames the VM ("rename --title").
     /// </summary>
-    public Task<CommandResult> ExecuteWithStringArg(int index, string title, CancellationToken cancellationToken)
+    public Task<CommandResult> RenameByIndex(int index, string title, CancellationToken cancellationToken)
         => RunAsync($"rename --index {index} --title \"{title}\"", cancellationToken);
 
     private Task<CommandResult> RunAsync(string arguments, CancellationToken cancellationToken)
