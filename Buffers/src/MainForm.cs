@@ -17,9 +17,9 @@ internal sealed class MainForm : Form
     private readonly FlowLayoutPanel _iconRail;
     private readonly Label _status;
     private const int IconRailWidth = 56;
-    private const int _gap = 12;
-    private const int _verticalGap = 18;
-    private const int _roundedCorner = 26;
+    private const int HorizontalGap = 12;
+    private const int VerticalGap = 18;
+    private const int CornerRadius = 26;
     private InstanceSession? _session;
     private EmulatorHost? _host;
     private ProcessRunner? _client;
@@ -48,7 +48,7 @@ internal sealed class MainForm : Form
         {
             Dock = DockStyle.Fill,
             BackColor = Color.FromArgb(8, 9, 12),
-            Padding = new Padding(_gap, _verticalGap, _gap, _verticalGap)
+            Padding = new Padding(HorizontalGap, VerticalGap, HorizontalGap, VerticalGap)
         };
         _presenter = new Panel
         {
@@ -101,7 +101,7 @@ internal sealed class MainForm : Form
     {
         _visibleChrome = !_visibleChrome;
         _viewport.Padding = _visibleChrome
-            ? new Padding(_gap, _verticalGap, _gap, _verticalGap)
+            ? new Padding(HorizontalGap, VerticalGap, HorizontalGap, VerticalGap)
             : new Padding(0);
         ApplyRoundedWindow();
         // Posted so the presenter is resized after the layout for the new padding has run.
@@ -197,9 +197,9 @@ internal sealed class MainForm : Form
 
     private async void ForwardPort()
     {
-        // Forwarding needs a session or a profile path. The command uses _client, which is still
-        // null before ConnectAsync sets it.
-        if (_session is null && _options.ProfilePath is null)
+        // Forwarding needs a session or an executable path. The command uses _client, which is
+        // still null before ConnectAsync sets it.
+        if (_session is null && _options.ExecutablePath is null)
             return;
 
         var input = Prompt(StringDecoder.DecodedString322(), StringDecoder.DecodedString323(), StringDecoder.DecodedString324());
@@ -458,18 +458,18 @@ internal sealed class MainForm : Form
     }
 
     /// <summary>
-    /// Picks the target from the options in order: an explicit profile path, then a named instance,
-    /// then a default instance built from host and port. It then waits for the device, syncs the
-    /// profile, launches the host and embeds its window.
+    /// Picks the target from the options in order: an explicit executable path, then a named
+    /// instance, then a default instance built from host and port. It then waits for the device,
+    /// syncs the profile, launches the host and embeds its window.
     /// </summary>
     private async Task ConnectAsync()
     {
         try
         {
             string command;
-            if (!string.IsNullOrEmpty(_options.ProfilePath))
+            if (!string.IsNullOrEmpty(_options.ExecutablePath))
             {
-                command = _options.ProfilePath;
+                command = _options.ExecutablePath;
                 SetStatus(StringDecoder.DecodedString331() + command + StringDecoder.DecodedString280());
             }
             else if (!string.IsNullOrEmpty(_options.InstanceName))
@@ -614,9 +614,9 @@ internal sealed class MainForm : Form
             }
         }
 
-        // With a profile path or no session there is nothing to shut down gracefully, so the form
-        // only cancels pending work, stops the host and closes at once.
-        if (_options.ProfilePath is not null || _session is null)
+        // With an executable path or no session there is nothing to shut down gracefully, so the
+        // form only cancels pending work, stops the host and closes at once.
+        if (_options.ExecutablePath is not null || _session is null)
         {
             try
             {
@@ -710,7 +710,7 @@ internal sealed class MainForm : Form
         var height = _presenter.ClientSize.Height;
         // The radius is capped at half the shorter side so opposite arcs never overlap, e.g. a 40
         // px wide presenter gets radius 20 instead of 26.
-        var radius = Math.Min(_roundedCorner, Math.Min(width, height) / 2);
+        var radius = Math.Min(CornerRadius, Math.Min(width, height) / 2);
         using var path = new GraphicsPath();
         path.AddArc(0, 0, radius * 2, radius * 2, 180, 90);
         path.AddArc(width - radius * 2, 0, radius * 2, radius * 2, 270, 90);

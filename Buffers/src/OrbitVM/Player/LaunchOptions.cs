@@ -10,7 +10,7 @@ internal sealed class LaunchOptions
     /// <summary>
     /// The executable that drives the device; when given, it is used instead of an instance.
     /// </summary>
-    public string? ProfilePath { get; private set; }
+    public string? ExecutablePath { get; private set; }
 
     public string? InstanceName { get; private set; }
 
@@ -25,7 +25,7 @@ internal sealed class LaunchOptions
             switch (args[i])
             {
                 case "--profile":
-                    options.ProfilePath = args[++i];
+                    options.ExecutablePath = args[++i];
                     break;
                 case "--instance":
                     options.InstanceName = args[++i];
