@@ -1,3 +1,4 @@
+using System.Text;
 using Data;
 
 namespace DeviceProfiles;
@@ -21,7 +22,7 @@ public sealed partial class AdbCommandService
     private static List<string> ParseAdbArguments(string suffix)
     {
         var arguments = new List<string>();
-        var current = new System.Text.StringBuilder();
+        var current = new StringBuilder();
         var inQuotes = false;
 
         foreach (var character in suffix)

@@ -7,10 +7,10 @@ namespace DeviceProfiles;
 
 public sealed partial class AdbCommandService
 {
-    public Task<CommandResult> ForwardPortAsync(string? serial, int hostPort, int commandPort, CancellationToken cancellationToken = default)
+    public Task<CommandResult> ForwardPortAsync(string? serial, int hostPort, int devicePort, CancellationToken cancellationToken = default)
     {
         // Ports are checked before the bridge server is started. Both must be within 1 to 65535.
-        if (hostPort is < 1 or > 65535 || commandPort is < 1 or > 65535)
+        if (hostPort is < 1 or > 65535 || devicePort is < 1 or > 65535)
         {
             return Task.FromResult(new CommandResult(-1, string.Empty, Messages.PortsOutOfRange));
         }
@@ -21,10 +21,10 @@ public sealed partial class AdbCommandService
             var adbClient = new AdbClient();
             var device = ResolveDevice(adbClient, serial);
             // allowRebind replaces any existing forward on the same host port instead of failing.
-            adbClient.CreateForward(device, $"tcp:{hostPort}", $"tcp:{commandPort}", allowRebind: true);
+            adbClient.CreateForward(device, $"tcp:{hostPort}", $"tcp:{devicePort}", allowRebind: true);
             return new CommandResult(
                 0,
-                $"已创建转发: {device.Serial} {hostPort} -> {commandPort}{Environment.NewLine}",
+                $"已创建转发: {device.Serial} {hostPort} -> {devicePort}{Environment.NewLine}",
                 string.Empty);
         }, cancellationToken);
     }

@@ -137,9 +137,9 @@ public sealed partial class AdbCommandService
             var ports = trimmed.Split(' ', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             // Both ports must carry the short port prefix. Otherwise this falls through to the raw
             // bridge command; the range is checked in ForwardPortAsync.
-            if (ports.Length >= 3 && TryParsePort(ports[1], out var hostPort) && TryParsePort(ports[2], out var commandPort))
+            if (ports.Length >= 3 && TryParsePort(ports[1], out var hostPort) && TryParsePort(ports[2], out var devicePort))
             {
-                return ForwardPortAsync(serial, hostPort, commandPort, cancellationToken);
+                return ForwardPortAsync(serial, hostPort, devicePort, cancellationToken);
             }
         }
 

@@ -24,7 +24,7 @@ public sealed class NetworkCommandRunner
 
     public async Task<IReadOnlyDictionary<string, CommandResult>> RunOnAddressesAsync(
         string interfaceName,
-        IReadOnlyList<IPAddress> vms,
+        IReadOnlyList<IPAddress> addresses,
         CancellationToken cancellationToken = default)
     {
         // Keys are the address text. Together with Distinct below, a duplicate address is
@@ -36,31 +36,31 @@ public sealed class NetworkCommandRunner
         // address gets the same -1 error.
         if (string.IsNullOrWhiteSpace(interfaceName) || !IsSafeInterfaceName(interfaceName))
         {
-            foreach (var vm in vms)
+            foreach (var ip in addresses)
             {
-                results[vm.ToString()] = new CommandResult(-1, Messages.NoOutput(), Messages.NoInterfaceError());
+                results[ip.ToString()] = new CommandResult(-1, Messages.NoOutput(), Messages.NoInterfaceError());
             }
 
             return results;
         }
 
         var fallbackCandidates = new List<IPAddress>();
-        foreach (var vm in vms.Distinct())
+        foreach (var ip in addresses.Distinct())
         {
-            var address = vm.ToString();
-            if (HasIpv6Address(interfaceName, vm))
+            var address = ip.ToString();
+            if (HasIpv6Address(interfaceName, ip))
             {
                 results[address] = new CommandResult(0, Messages.AlreadyRoutedPrefix() + address, Messages.NoOutput());
                 continue;
             }
 
-            var result = await RunHelperOnAddressAsync(interfaceName, vm, cancellationToken);
+            var result = await RunHelperOnAddressAsync(interfaceName, ip, cancellationToken);
             // The helper can fail while the address still ends up on the interface, or it can
             // report that the address was already applied. Both cases count as success, with exit
             // code 0 and a synthesized message in place of the helper's result.
             if (result.Success
                 || HasAlreadyAppliedMarker(result)
-                || HasIpv6Address(interfaceName, vm))
+                || HasIpv6Address(interfaceName, ip))
             {
                 results[address] = result.Success
                     ? result
@@ -72,7 +72,7 @@ public sealed class NetworkCommandRunner
             // is returned as is.
             if (HasKnownFailure(result))
             {
-                fallbackCandidates.Add(vm);
+                fallbackCandidates.Add(ip);
                 continue;
             }
 
@@ -86,18 +86,18 @@ public sealed class NetworkCommandRunner
 
         var fallbackResult = await RunElevatedScriptAsync(interfaceName, fallbackCandidates, cancellationToken);
 
-        foreach (var vm in fallbackCandidates)
+        foreach (var ip in fallbackCandidates)
         {
-            var address = vm.ToString();
+            var address = ip.ToString();
             // All fallback addresses shared one elevated run, so a declined prompt fails each of
             // them.
-            if (fallbackResult.Item2)
+            if (fallbackResult.Declined)
             {
                 results[address] = new CommandResult(-1, Messages.NoOutput(), Messages.ElevationCancelledError());
             }
             // The script's output is shared by the whole batch, so its already-applied marker
             // speaks for an address only when that address ran alone.
-            else if (HasIpv6Address(interfaceName, vm) || (fallbackCandidates.Count == 1 && HasAlreadyAppliedMarker(fallbackResult.Item1)))
+            else if (HasIpv6Address(interfaceName, ip) || (fallbackCandidates.Count == 1 && HasAlreadyAppliedMarker(fallbackResult.Result)))
             {
                 results[address] = new CommandResult(0, Messages.AlreadyRoutedIpv6Prefix() + address, Messages.NoOutput());
             }
@@ -105,11 +105,11 @@ public sealed class NetworkCommandRunner
             {
                 // A successful script run still counts as an error when the address did not appear
                 // on the interface. A failed run is passed through unchanged.
-                results[address] = !fallbackResult.Item1.Success
-                    ? fallbackResult.Item1
+                results[address] = !fallbackResult.Result.Success
+                    ? fallbackResult.Result
                     : new CommandResult(
                         -1,
-                        fallbackResult.Item1.StandardOutput,
+                        fallbackResult.Result.StandardOutput,
                         $"{Messages.FallbackErrorStart()}{address}{Messages.FallbackErrorMiddle()}{interfaceName}{Messages.FallbackErrorEnd()}");
             }
         }
@@ -124,11 +124,11 @@ public sealed class NetworkCommandRunner
     /// </summary>
     public Task<CommandResult> RunOnAddressAsync(
         string interfaceName,
-        IPAddress vm,
+        IPAddress ip,
         CancellationToken cancellationToken = default)
-        => RunOnAddressesAsync(interfaceName, [vm], cancellationToken).ContinueWith(task =>
+        => RunOnAddressesAsync(interfaceName, [ip], cancellationToken).ContinueWith(task =>
         {
-            var key = vm.ToString();
+            var key = ip.ToString();
             // A missing key yields exit code -1 with an unknown-result error instead of an
             // exception.
             if (task.Result.TryGetValue(key, out var result))
@@ -141,48 +141,48 @@ public sealed class NetworkCommandRunner
 
     public async Task<IReadOnlyDictionary<string, CommandResult>> RunOnAddressesWithFallbackAsync(
         string interfaceName,
-        IReadOnlyList<IPAddress> vms,
+        IReadOnlyList<IPAddress> addresses,
         CancellationToken cancellationToken = default)
     {
         var results = new Dictionary<string, CommandResult>(StringComparer.OrdinalIgnoreCase);
         if (string.IsNullOrWhiteSpace(interfaceName) || !IsSafeInterfaceName(interfaceName))
         {
-            foreach (var vm in vms)
+            foreach (var ip in addresses)
             {
-                results[vm.ToString()] = new CommandResult(-1, Messages.NoOutput(), Messages.NoInterfaceError());
+                results[ip.ToString()] = new CommandResult(-1, Messages.NoOutput(), Messages.NoInterfaceError());
             }
 
             return results;
         }
 
         var fallback = new List<IPAddress>();
-        foreach (var vm in vms.Distinct())
+        foreach (var ip in addresses.Distinct())
         {
-            var address = vm.ToString();
+            var address = ip.ToString();
             // Router-advertised addresses are reported with exit code 0 and left untouched.
-            if (IsRouterAdvertised(interfaceName, vm))
+            if (IsRouterAdvertised(interfaceName, ip))
             {
                 results[address] = new CommandResult(0, Messages.RouterAdvertisedPrefix() + address, Messages.NoOutput());
                 continue;
             }
 
             // IPv4 addresses always end up here, because HasIpv6Address matches only IPv6 entries.
-            if (!HasIpv6Address(interfaceName, vm))
+            if (!HasIpv6Address(interfaceName, ip))
             {
                 results[address] = new CommandResult(0, Messages.NoIpv6AddressPrefix() + address, Messages.NoOutput());
                 continue;
             }
 
-            var result = await RunFallbackHelperOnAddressAsync(interfaceName, vm, cancellationToken);
+            var result = await RunFallbackHelperOnAddressAsync(interfaceName, ip, cancellationToken);
             // The address no longer being present counts as done, even when the helper reported
             // failure.
-            if (result.Success || !HasIpv6Address(interfaceName, vm))
+            if (result.Success || !HasIpv6Address(interfaceName, ip))
             {
                 results[address] = result.Success ? result : new CommandResult(0, Messages.AlreadyConfiguredPrefix() + address, Messages.NoOutput());
             }
             else if (HasKnownFailure(result))
             {
-                fallback.Add(vm);
+                fallback.Add(ip);
             }
             else
             {
@@ -196,10 +196,10 @@ public sealed class NetworkCommandRunner
         }
 
         var batch = await RunElevatedProbeAsync(interfaceName, fallback, cancellationToken);
-        foreach (var vm in fallback)
+        foreach (var ip in fallback)
         {
-            var address = vm.ToString();
-            if (batch.Item2)
+            var address = ip.ToString();
+            if (batch.Declined)
             {
                 results[address] = new CommandResult(-1, Messages.NoOutput(), Messages.ElevationCancelledError());
             }
@@ -209,10 +209,10 @@ public sealed class NetworkCommandRunner
                 // passed through and a successful run becomes an error that keeps the script
                 // output. If it has vanished, the address is reported as configured with exit code
                 // 0.
-                results[address] = HasIpv6Address(interfaceName, vm)
-                    ? !batch.Item1.Success
-                        ? batch.Item1
-                        : new CommandResult(-1, batch.Item1.StandardOutput, $"{Messages.FallbackErrorStart()}{address}{Messages.FallbackProbeErrorMiddle()}{interfaceName}{Messages.FallbackErrorEnd()}")
+                results[address] = HasIpv6Address(interfaceName, ip)
+                    ? !batch.Result.Success
+                        ? batch.Result
+                        : new CommandResult(-1, batch.Result.StandardOutput, $"{Messages.FallbackErrorStart()}{address}{Messages.FallbackProbeErrorMiddle()}{interfaceName}{Messages.FallbackErrorEnd()}")
                     : new CommandResult(0, Messages.AlreadyConfiguredPrefix() + address, Messages.NoOutput());
             }
         }
@@ -220,25 +220,25 @@ public sealed class NetworkCommandRunner
         return results;
     }
 
-    private async Task<CommandResult> RunHelperOnAddressAsync(string interfaceName, IPAddress vm, CancellationToken cancellationToken)
+    private async Task<CommandResult> RunHelperOnAddressAsync(string interfaceName, IPAddress ip, CancellationToken cancellationToken)
     {
-        var address = vm.ToString();
+        var address = ip.ToString();
         return await commandRunner.RunAsync(
             Messages.HelperExecutable(),
             $"{Messages.HelperRouteArgumentsStart()}{interfaceName}{Messages.ArgumentSeparator()}{address}{Messages.HelperRouteArgumentsEnd()}",
             cancellationToken);
     }
 
-    private async Task<CommandResult> RunFallbackHelperOnAddressAsync(string interfaceName, IPAddress vm, CancellationToken cancellationToken)
+    private async Task<CommandResult> RunFallbackHelperOnAddressAsync(string interfaceName, IPAddress ip, CancellationToken cancellationToken)
     {
-        var address = vm.ToString();
+        var address = ip.ToString();
         return await commandRunner.RunAsync(
             Messages.HelperExecutable(),
             $"{Messages.HelperProbeArgumentsStart()}{interfaceName}{Messages.ArgumentSeparator()}{address}{Messages.HelperProbeArgumentsEnd()}",
             cancellationToken);
     }
 
-    private static async Task<(CommandResult, bool)> RunElevatedScriptAsync(string interfaceName, IReadOnlyList<IPAddress> vms, CancellationToken cancellationToken)
+    private static async Task<(CommandResult Result, bool Declined)> RunElevatedScriptAsync(string interfaceName, IReadOnlyList<IPAddress> addresses, CancellationToken cancellationToken)
     {
         // Fresh GUID file names keep concurrent runs in the shared temp folder apart. The finally
         // block removes both files whether or not the launch succeeded.
@@ -254,12 +254,12 @@ public sealed class NetworkCommandRunner
             Messages.ScriptHeaderLine3()
         };
 
-        foreach (var vm in vms)
+        foreach (var ip in addresses)
         {
             // The output path is written into every script line because a shell-launched elevated
             // process cannot have its streams redirected, so this file is the script's only way to
             // return output.
-            lines.Add($"{Messages.RouteScriptLineStart()}{interfaceName}{Messages.ArgumentSeparator()}{vm}{Messages.RouteScriptLineMiddle()}{outputPath}{Messages.ScriptLineEnd()}");
+            lines.Add($"{Messages.RouteScriptLineStart()}{interfaceName}{Messages.ArgumentSeparator()}{ip}{Messages.RouteScriptLineMiddle()}{outputPath}{Messages.ScriptLineEnd()}");
         }
 
         lines.Add(Messages.ScriptFooterLine());
@@ -316,7 +316,7 @@ public sealed class NetworkCommandRunner
         }
     }
 
-    private static async Task<(CommandResult, bool)> RunElevatedProbeAsync(string interfaceName, IReadOnlyList<IPAddress> vms, CancellationToken cancellationToken)
+    private static async Task<(CommandResult Result, bool Declined)> RunElevatedProbeAsync(string interfaceName, IReadOnlyList<IPAddress> addresses, CancellationToken cancellationToken)
     {
         var tempDirectory = Path.Combine(Path.GetTempPath(), Messages.TempFolderName());
         Directory.CreateDirectory(tempDirectory);
@@ -330,11 +330,11 @@ public sealed class NetworkCommandRunner
             Messages.ScriptHeaderLine3()
         };
 
-        foreach (var vm in vms)
+        foreach (var ip in addresses)
         {
             // As in the route script, each probe line writes to the shared output file, which is
             // read back as the elevated run's standard output.
-            lines.Add($"{Messages.ProbeScriptLineStart()}{interfaceName}{Messages.ArgumentSeparator()}{vm}{Messages.ProbeScriptLineMiddle()}{outputPath}{Messages.ScriptLineEnd()}");
+            lines.Add($"{Messages.ProbeScriptLineStart()}{interfaceName}{Messages.ArgumentSeparator()}{ip}{Messages.ProbeScriptLineMiddle()}{outputPath}{Messages.ScriptLineEnd()}");
         }
 
         lines.Add(Messages.ScriptFooterLine());
@@ -380,7 +380,7 @@ public sealed class NetworkCommandRunner
         }
     }
 
-    public static bool IsRouterAdvertised(string interfaceName, IPAddress vm)
+    public static bool IsRouterAdvertised(string interfaceName, IPAddress ip)
     {
         foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
         {
@@ -391,7 +391,7 @@ public sealed class NetworkCommandRunner
 
             foreach (var unicast in nic.GetIPProperties().UnicastAddresses)
             {
-                if (unicast.Address.Equals(vm))
+                if (unicast.Address.Equals(ip))
                 {
                     // The first matching entry decides. An unknown interface or address gives
                     // false.
@@ -406,13 +406,13 @@ public sealed class NetworkCommandRunner
     /// <summary>
     /// Returns the first interface that holds the address in either family, or null when none does.
     /// </summary>
-    public static string? FindInterfaceName(IPAddress vm)
+    public static string? FindInterfaceName(IPAddress ip)
     {
         foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
         {
             foreach (var unicast in nic.GetIPProperties().UnicastAddresses)
             {
-                if (unicast.Address.Equals(vm))
+                if (unicast.Address.Equals(ip))
                 {
                     return nic.Name;
                 }
@@ -457,7 +457,7 @@ public sealed class NetworkCommandRunner
     /// <summary>
     /// Interface names compare case-insensitively. An IPv4 address never matches.
     /// </summary>
-    public static bool HasIpv6Address(string interfaceName, IPAddress vm)
+    public static bool HasIpv6Address(string interfaceName, IPAddress ip)
     {
         foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
         {
@@ -468,7 +468,7 @@ public sealed class NetworkCommandRunner
 
             foreach (var unicast in nic.GetIPProperties().UnicastAddresses)
             {
-                if (unicast.Address.AddressFamily == AddressFamily.InterNetworkV6 && unicast.Address.Equals(vm))
+                if (unicast.Address.AddressFamily == AddressFamily.InterNetworkV6 && unicast.Address.Equals(ip))
                 {
                     return true;
                 }

@@ -19,7 +19,7 @@ public sealed class ProxyListener : IAsyncDisposable
     private readonly int _port;
 
     public int Port => _port;
-    public string Label => _endpoint.Address?.ToString() ?? "";
+    public string BoundAddress => _endpoint.Address?.ToString() ?? "";
     public string Description => _endpoint.Label;
 
     private ProxyListener(int port, ProxyEndpoint endpoint)
@@ -29,7 +29,7 @@ public sealed class ProxyListener : IAsyncDisposable
         _listener = new TcpListener(IPAddress.Loopback, port);
     }
 
-    public static ProxyListener Create(int port, IPAddress? host) => Open(port, ProxyEndpoint.FromAddress(host, true));
+    public static ProxyListener Create(int port, IPAddress? address) => Open(port, ProxyEndpoint.FromAddress(address, true));
 
     // Returns the registered listener for the port with the new endpoint applied, or starts a new one.
     public static ProxyListener Open(int port, ProxyEndpoint endpoint)
@@ -59,9 +59,9 @@ public sealed class ProxyListener : IAsyncDisposable
         foreach (var port in All.Keys.ToArray()) if (!ports.Contains(port)) Stop(port);
     }
 
-    public static IReadOnlyList<object> Snapshot() => All.Values.Select(l => (object)new { port = l.Port, iface = l.Label, firewall = l.Description }).ToList<object>();
+    public static IReadOnlyList<object> Snapshot() => All.Values.Select(l => (object)new { port = l.Port, iface = l.BoundAddress, firewall = l.Description }).ToList<object>();
 
-    public static int ToListenPort(int guiPort) => 31080 + Math.Max(0, guiPort);
+    public static int ToListenPort(int index) => 31080 + Math.Max(0, index);
 
     private async Task AcceptLoopAsync()
     {

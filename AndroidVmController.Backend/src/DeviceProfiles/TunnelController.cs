@@ -297,7 +297,7 @@ public sealed class TunnelController
     private async Task<CommandResult> PushContentAsync(
         string serial,
         string content,
-        string pidFile,
+        string remotePath,
         CancellationToken cancellationToken)
     {
         // A GUID in the name keeps concurrent pushes from overwriting each other's temp files.
@@ -310,10 +310,9 @@ public sealed class TunnelController
         await File.WriteAllTextAsync(tempLocal, normalized, new UTF8Encoding(false), cancellationToken);
         try
         {
-            // The pidFile argument is the remote target path of the push.
             return await _runner.RunAsync(
                 _settings.AdbPath,
-                $"{Messages.emb()}{serial}{Messages.fca()}{tempLocal}{Messages.fcb()}{pidFile}{Messages.enm()}",
+                $"{Messages.emb()}{serial}{Messages.fca()}{tempLocal}{Messages.fcb()}{remotePath}{Messages.enm()}",
                 cancellationToken);
         }
         finally

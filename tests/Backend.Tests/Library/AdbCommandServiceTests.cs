@@ -87,9 +87,9 @@ public sealed class AdbCommandServiceTests : IDisposable
     [Theory]
     [InlineData(0, 6000)]
     [InlineData(5000, 65536)]
-    public async Task ForwardPortsOutOfRangeAreRefusedBeforeAdbRuns(int hostPort, int commandPort)
+    public async Task ForwardPortsOutOfRangeAreRefusedBeforeAdbRuns(int hostPort, int devicePort)
     {
-        var result = await _service.ForwardPortAsync(null, hostPort, commandPort);
+        var result = await _service.ForwardPortAsync(null, hostPort, devicePort);
 
         Assert.Equal(Messages.PortsOutOfRange, result.StandardError);
         Assert.False(File.Exists(_adb.CallsLog));
