@@ -1,9 +1,6 @@
 using System.Text;
-using System.Text.Json;
-using System.Net.Sockets;
 using AndroidVmController.Models;
 using AndroidVmController.Services;
-using DeviceProfiles;
 
 namespace AndroidVmController;
 

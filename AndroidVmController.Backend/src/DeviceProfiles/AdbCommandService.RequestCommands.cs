@@ -1,4 +1,3 @@
-using System.IO;
 using AndroidVmController.Services;
 using Data;
 using SharpAdbClient;

@@ -1,13 +1,9 @@
-using System.Collections.Concurrent;
-using System.Diagnostics.CodeAnalysis;
-using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using AndroidVmController.Models;
 using Data;
 using Npgsql;
-using NpgsqlTypes;
 
 namespace DeviceProfiles;
 

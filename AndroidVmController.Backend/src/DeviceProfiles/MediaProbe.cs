@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.IO;
 using System.Text.RegularExpressions;
 using AndroidVmController.Models;
 using AndroidVmController.Services;

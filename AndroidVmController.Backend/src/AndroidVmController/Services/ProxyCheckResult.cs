@@ -1,11 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Drawing;
-using System.Drawing.Imaging;
-using AndroidVmController.Models;
 using Data;
 namespace AndroidVmController.Services;
 
