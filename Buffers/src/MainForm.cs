@@ -706,8 +706,8 @@ internal sealed class MainForm : Form
             return;
         }
 
-        var width = _presenter.ClientSize.Width;
-        var height = _presenter.ClientSize.Height;
+        var width = size.Width;
+        var height = size.Height;
         // The radius is capped at half the shorter side so opposite arcs never overlap, e.g. a 40
         // px wide presenter gets radius 20 instead of 26.
         var radius = Math.Min(CornerRadius, Math.Min(width, height) / 2);

@@ -90,9 +90,9 @@ internal static partial class Program
         }
     }
 
-    private static async Task<object> DeleteLdPlayerBatchAsync(string vmIndex, AppSettings settings)
+    private static async Task<object> DeleteLdPlayerBatchAsync(string indexList, AppSettings settings)
     {
-        List<int> vmIndices = (vmIndex ?? Data.Messages.eef())
+        List<int> vmIndices = (indexList ?? Data.Messages.eef())
             .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Select(token => int.TryParse(token, out int parsed) ? parsed : -1)
             .Where(index => index >= 0)
