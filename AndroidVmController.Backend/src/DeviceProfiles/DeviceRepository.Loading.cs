@@ -54,9 +54,9 @@ public sealed partial class DeviceRepository
             {
                 // Raw keys that normalize to the same instance key overwrite each other, and the
                 // last row read wins. Keys that normalize to blank are dropped.
-                var k = ProxyRouting.NormalizeInstanceKey(reader.GetString(0));
-                if (!string.IsNullOrWhiteSpace(k))
-                    result[k] = reader.GetString(1);
+                var key = ProxyRouting.NormalizeInstanceKey(reader.GetString(0));
+                if (!string.IsNullOrWhiteSpace(key))
+                    result[key] = reader.GetString(1);
             }
         }
         catch { }
