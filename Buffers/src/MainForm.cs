@@ -474,32 +474,25 @@ internal sealed class MainForm : Form
             }
             else if (!string.IsNullOrEmpty(_options.InstanceName))
             {
-                var manager = new InstanceManager(_options.GetHost(), null);
+                var manager = new InstanceManager(_options.Host, null);
                 SetStatus(StringDecoder.DecodedString332() + _options.InstanceName + StringDecoder.DecodedString333());
                 _instance = manager.Load(_options.InstanceName);
                 Text = StringDecoder.DecodedString334() + _instance.Name + StringDecoder.DecodedString335() + _instance.GetProfile().GetDisplayName();
                 // The saved size is applied only when both sides reach the form's minimum size, so
                 // an unset or too small stored size leaves the default in place.
-                if (_instance.GetWidth() >= MinimumSize.Width && _instance.GetHeight() >= MinimumSize.Height)
+                if (_instance.Width >= MinimumSize.Width && _instance.Height >= MinimumSize.Height)
                 {
-                    Size = new Size(_instance.GetWidth(), _instance.GetHeight());
-                    SetStatus(StringDecoder.DecodedString336() + _instance.GetWidth() + StringDecoder.DecodedString118() + _instance.GetHeight());
+                    Size = new Size(_instance.Width, _instance.Height);
+                    SetStatus(StringDecoder.DecodedString336() + _instance.Width + StringDecoder.DecodedString118() + _instance.Height);
                 }
 
-                var session = new InstanceSession(_instance, SetStatus);
-                session.SetTitle(_options.GetTitle());
-                _session = session;
-                _session.SetVerbose(_options.GetVerbose());
+                _session = new InstanceSession(_instance, SetStatus) { Title = _options.Title, Verbose = _options.Verbose };
                 command = _instance.ExecutablePath;
             }
             else
             {
-                var instance = new Instance { Name = StringDecoder.DecodedString337(), Host = _options.GetHost() };
-                instance.SetPort(_options.GetPort());
-                var session = new InstanceSession(instance, SetStatus);
-                session.SetTitle(_options.GetTitle());
-                _session = session;
-                _session.SetVerbose(_options.GetVerbose());
+                var instance = new Instance { Name = StringDecoder.DecodedString337(), Host = _options.Host, Port = _options.Port };
+                _session = new InstanceSession(instance, SetStatus) { Title = _options.Title, Verbose = _options.Verbose };
                 command = instance.ExecutablePath;
             }
 
@@ -602,8 +595,8 @@ internal sealed class MainForm : Form
         // overwrites the stored width and height.
         if (_instance is not null && WindowState == FormWindowState.Normal)
         {
-            _instance.SetWidth(Width);
-            _instance.SetHeight(Height);
+            _instance.Width = Width;
+            _instance.Height = Height;
             // A failed save is ignored so that closing always proceeds.
             try
             {

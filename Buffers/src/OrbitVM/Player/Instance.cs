@@ -11,12 +11,6 @@ internal sealed class Instance
 {
     // The optional fields are set by the JSON serializer only.
 #pragma warning disable CS0649
-    [DataMember(Name = "port")]
-    private int _port = 5555;
-    [DataMember(Name = "width")]
-    private int _width;
-    [DataMember(Name = "height")]
-    private int _height;
     [DataMember(Name = "executablePath")]
     private string? _executablePath;
     [DataMember(Name = "profileFolder")]
@@ -27,6 +21,15 @@ internal sealed class Instance
 
     [DataMember(Name = "name")]
     public string Name { get; set; } = "";
+
+    [DataMember(Name = "port")]
+    public int Port { get; set; } = 5555;
+
+    [DataMember(Name = "width")]
+    public int Width { get; set; }
+
+    [DataMember(Name = "height")]
+    public int Height { get; set; }
 
     public string Host { get; set; } = "";
 
@@ -41,18 +44,6 @@ internal sealed class Instance
     public string ExecutablePath => _executablePath ?? Path.Combine(Host, "adb");
 
     public string ProfileFolder => _profileFolder ?? Path.Combine(PathLocator.GetInstancesFolder(Host), Name);
-
-    public int GetPort() => _port;
-
-    public void SetPort(int port) => _port = port;
-
-    public int GetWidth() => _width;
-
-    public void SetWidth(int width) => _width = width;
-
-    public int GetHeight() => _height;
-
-    public void SetHeight(int height) => _height = height;
 
     public DeviceProfile GetProfile() => _profile ??= new DeviceProfile();
 

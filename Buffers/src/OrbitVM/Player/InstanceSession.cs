@@ -7,8 +7,6 @@ internal sealed class InstanceSession
 {
     private readonly Instance _instance;
     private readonly Action<string> _status;
-    private string? _title;
-    private bool _verbose;
 
     public InstanceSession(Instance instance, Action<string> status)
     {
@@ -16,18 +14,18 @@ internal sealed class InstanceSession
         _status = status;
     }
 
-    public void SetTitle(string? title) => _title = title;
+    public string? Title { get; set; }
 
-    public void SetVerbose(bool verbose) => _verbose = verbose;
+    public bool Verbose { get; set; }
 
     /// <summary>
     /// Tells the emulator to shut down and waits for the answer at most <paramref name="timeoutMs"/>.
     /// </summary>
     public async Task ShutdownAsync(int timeoutMs)
     {
-        var name = _title ?? _instance.Name;
-        var arguments = new[] { "-s", "127.0.0.1:" + _instance.GetPort(), "emu", "kill" };
-        if (_verbose)
+        var name = Title ?? _instance.Name;
+        var arguments = new[] { "-s", "127.0.0.1:" + _instance.Port, "emu", "kill" };
+        if (Verbose)
             _status(name + ": " + _instance.ExecutablePath + " " + string.Join(" ", arguments));
         var (exitCode, _, error) = await new ProcessRunner(_instance.ExecutablePath).RunAsync(arguments, timeoutMs, CancellationToken.None);
         _status(exitCode == 0 ? name + " shut down" : name + " shutdown failed: " + error.Trim());

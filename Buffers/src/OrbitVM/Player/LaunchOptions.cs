@@ -3,9 +3,6 @@ namespace OrbitVM.Player;
 internal sealed class LaunchOptions
 {
     private string? _host;
-    private int _port = 5555;
-    private string? _title;
-    private bool _verbose;
 
     /// <summary>
     /// The executable that drives the device; when given, it is used instead of an instance.
@@ -34,13 +31,13 @@ internal sealed class LaunchOptions
                     options._host = args[++i];
                     break;
                 case "--port":
-                    options._port = int.Parse(args[++i]);
+                    options.Port = int.Parse(args[++i]);
                     break;
                 case "--title":
-                    options._title = args[++i];
+                    options.Title = args[++i];
                     break;
                 case "--verbose":
-                    options._verbose = true;
+                    options.Verbose = true;
                     break;
                 default:
                     throw new ArgumentException("Unknown option: " + args[i]);
@@ -49,16 +46,16 @@ internal sealed class LaunchOptions
         return options;
     }
 
-    public string GetHost() => _host ?? PathLocator.GetDefaultHost();
+    public string Host => _host ?? PathLocator.GetDefaultHost();
 
-    public int GetPort() => _port;
+    public int Port { get; private set; } = 5555;
 
-    public string? GetTitle() => _title;
+    public string? Title { get; private set; }
 
-    public bool GetVerbose() => _verbose;
+    public bool Verbose { get; private set; }
 
     /// <summary>
     /// The folder of the host that holds the instances.
     /// </summary>
-    public string GetDataFolder() => PathLocator.GetInstancesFolder(GetHost());
+    public string GetDataFolder() => PathLocator.GetInstancesFolder(Host);
 }
