@@ -38,7 +38,7 @@ internal static partial class Program
         IEmulatorController service = new EmulatorFactory().CreateEmulator(settings);
         foreach (DeviceSpoofProfile vm in await service.ListDevices(CancellationToken.None))
         {
-            EmulatorInstance instance = new() { Provider = Provider, Index = vm.GetSlotIndex() };
+            EmulatorInstance instance = new() { Provider = Provider, Index = vm.Index };
             ProxyProfile? profile = ProxyRouting.FindProfileForInstance(settings.Proxies, instance);
             if (profile != null)
             {

@@ -114,9 +114,9 @@ internal static partial class Program
         {
             foreach (DeviceSpoofProfile device in await vmService.ListDevices(CancellationToken.None))
             {
-                if (LdPlayerConsole.IsDefaultName(device.GetLabel()))
+                if (LdPlayerConsole.IsDefaultName(device.Name))
                 {
-                    goldenIds.Add(device.GetSlotIndex());
+                    goldenIds.Add(device.Index);
                 }
             }
         }
@@ -203,8 +203,8 @@ internal static partial class Program
                 Data.Messages.fgi() + rule.NewName + Data.Messages.fgj()));
         }
 
-        CommandResult restoreResult = await vmService.RestoreByIndex(matchedVm.GetSlotIndex(), sourcePath, CancellationToken.None);
-        logBuilder.AppendLine($"{Data.Messages.fgk()}{rule.NewName}{Data.Messages.fgl()}{matchedVm.GetSlotIndex()}{Data.Messages.fgm()}{restoreResult.ExitCode}");
+        CommandResult restoreResult = await vmService.RestoreByIndex(matchedVm.Index, sourcePath, CancellationToken.None);
+        logBuilder.AppendLine($"{Data.Messages.fgk()}{rule.NewName}{Data.Messages.fgl()}{matchedVm.Index}{Data.Messages.fgm()}{restoreResult.ExitCode}");
         if (!restoreResult.Success)
         {
             return ToFrontendResult(new CommandResult(
@@ -213,7 +213,7 @@ internal static partial class Program
                 restoreResult.StandardError));
         }
 
-        CommandResult renameResult = await vmService.RenameByIndex(matchedVm.GetSlotIndex(), rule.NewName, CancellationToken.None);
+        CommandResult renameResult = await vmService.RenameByIndex(matchedVm.Index, rule.NewName, CancellationToken.None);
         logBuilder.AppendLine($"{Data.Messages.fgn()}{rule.NewName}{Data.Messages.fgo()}{renameResult.ExitCode}");
 
         return ToFrontendResult(new CommandResult(0, logBuilder.ToString().TrimEnd(), renameResult.StandardError));

@@ -12,8 +12,4 @@ public sealed class DeviceSpoofProfile
     public string Manufacturer { get; set; } = string.Empty;
     public string Model { get; set; } = string.Empty;
     public string Device { get; set; } = string.Empty;
-
-    public string GetLabel() => Name;
-
-    public int GetSlotIndex() => Index;
 }

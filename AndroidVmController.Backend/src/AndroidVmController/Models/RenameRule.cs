@@ -15,7 +15,7 @@ public sealed class RenameRule
     /// </summary>
     public bool MatchesBaseName(DeviceSpoofProfile device)
     {
-        var label = device.GetLabel();
+        var label = device.Name;
         if (string.Equals(label, BaseName, StringComparison.OrdinalIgnoreCase))
         {
             return true;
@@ -27,6 +27,6 @@ public sealed class RenameRule
 
     public bool MatchesNewName(DeviceSpoofProfile device)
     {
-        return string.Equals(device.GetLabel(), NewName, StringComparison.OrdinalIgnoreCase);
+        return string.Equals(device.Name, NewName, StringComparison.OrdinalIgnoreCase);
     }
 }
