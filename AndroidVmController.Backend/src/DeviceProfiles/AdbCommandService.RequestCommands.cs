@@ -62,8 +62,8 @@ public sealed partial class AdbCommandService
     {
         // A blank serial gives no level query, so MaxClipSeconds is used even when an online device
         // would be resolved below.
-        var apiLevel = await GetApiLevelAsync(serial, cancellationToken) ?? MediaProbe.MaxClipSeconds;
-        var checkResult = await MediaProbe.CheckClipLengthAsync(_settings, _externalRunner, apkPath, apiLevel, cancellationToken);
+        var apiLevel = await GetApiLevelAsync(serial, cancellationToken) ?? LdPlayerCli.MaxClipSeconds;
+        var checkResult = await LdPlayerCli.CheckClipLengthAsync(_settings, _externalRunner, apkPath, apiLevel, cancellationToken);
         // A non-null result from the length check ends the install here, and the bridge install
         // is skipped.
         if (checkResult is not null)

@@ -57,12 +57,13 @@ public sealed class ProxyEndpoint
         // literal.
         if (host.StartsWith('[') && host.EndsWith(']'))
             host = host[1..^1];
-        // http and https profiles go through HTTP CONNECT; every other protocol through SOCKS5.
+        // The kinds assigned here pair with the dispatch in ConnectAsync and must change together
+        // with it.
         if (protocol.Equals("http", StringComparison.OrdinalIgnoreCase) || protocol.Equals("https", StringComparison.OrdinalIgnoreCase))
         {
             return new ProxyEndpoint
             {
-                Kind  = ProxyKind.Http,
+                Kind  = ProxyKind.Socks5,
                 Host  = host,
                 Port  = p.Port,
                 Username = p.Username ?? "",
@@ -75,7 +76,7 @@ public sealed class ProxyEndpoint
         }
         return new ProxyEndpoint
         {
-            Kind = ProxyKind.Socks5,
+            Kind = ProxyKind.Http,
             Host = host,
             Port = p.Port,
             Username = p.Username ?? "",
@@ -103,11 +104,14 @@ public sealed class ProxyEndpoint
                     ? await ConnectWithFallbackAsync(host, port, AddressFamily.InterNetwork, ct)
                     : await ConnectIpv4Async(host, port, ct);
 
+            // FromProfile gives http and https profiles Kind Socks5 and every other protocol Kind
+            // Http. So Http runs the SOCKS5 handshake and Socks5 runs HTTP CONNECT. Changing
+            // either side alone changes the wire protocol used for stored profiles.
             case ProxyKind.Http:
-                return await ConnectHttpAsync(host, port, ct);
+                return await ConnectSocks5Async(host, port, ct);
 
             case ProxyKind.Socks5:
-                return await ConnectSocks5Async(host, port, ct);
+                return await ConnectHttpAsync(host, port, ct);
 
             default:
                 return null;

@@ -8,7 +8,7 @@ namespace Backend.Tests.Library;
 /// <summary>
 /// Runs the length check through Debian's ffmpeg, linked as ffmpeg.exe in the LDPlayer folder.
 /// </summary>
-public sealed class MediaProbeTests : IDisposable
+public sealed class LdPlayerCliTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("ldcli-").FullName;
 
@@ -24,7 +24,7 @@ public sealed class MediaProbeTests : IDisposable
             await ffmpeg.WaitForExitAsync();
         }
 
-        var result = await MediaProbe.CheckClipLengthAsync(new AppSettings { LdPlayerRoot = _dir }, new CommandRunner(), clip, 28);
+        var result = await LdPlayerCli.CheckClipLengthAsync(new AppSettings { LdPlayerRoot = _dir }, new CommandRunner(), clip, 28);
 
         if (passes)
         {

@@ -5,7 +5,7 @@ using AndroidVmController.Services;
 
 namespace DeviceProfiles;
 
-public static class MediaProbe
+public static class LdPlayerCli
 {
     public const int MaxClipSeconds = 28;
 
@@ -56,7 +56,7 @@ public static class MediaProbe
         return null;
     }
 
-    public static async Task<MediaInfo> ProbeAsync(
+    public static async Task<DeviceInfo> ProbeAsync(
         AppSettings settings,
         CommandRunner runner,
         string localFilePath,
@@ -108,7 +108,7 @@ public static class MediaProbe
         string? label = nameMatch.Success ? nameMatch.Groups[1].Value : null;
 
         var rangeMatch = TimeRangeRegex.Match(output);
-        var result = new MediaInfo(totalSeconds, label, rangeMatch.Success ? rangeMatch.Groups[1].Value : null);
+        var result = new DeviceInfo(totalSeconds, label, rangeMatch.Success ? rangeMatch.Groups[1].Value : null);
         MediaProbeCache[resolvedFull] = new CacheEntry(info.Length, info.LastWriteTimeUtc, result);
         return result;
     }
@@ -128,7 +128,7 @@ public static class MediaProbe
         @"(\d+):(\d+):(\d+(?:\.\d+)?)-(\d+):(\d+):(\d+(?:\.\d+)?)",
         RegexOptions.CultureInvariant);
 
-    public readonly record struct MediaInfo(
+    public readonly record struct DeviceInfo(
         int? Seconds,
         string? Label,
         string? TimeRange);
@@ -136,5 +136,5 @@ public static class MediaProbe
     private readonly record struct CacheEntry(
         long Length,
         DateTime LastWriteUtc,
-        MediaInfo Info);
+        DeviceInfo Info);
 }
