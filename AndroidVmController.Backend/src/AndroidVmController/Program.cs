@@ -92,12 +92,7 @@ internal static partial class Program
 
     private static async Task<object> DeleteLdPlayerBatchAsync(string indexList, AppSettings settings)
     {
-        List<int> vmIndices = (indexList ?? Data.Messages.eef())
-            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Select(token => int.TryParse(token, out int parsed) ? parsed : -1)
-            .Where(index => index >= 0)
-            .Distinct()
-            .ToList();
+        List<int> vmIndices = ParseIndices(indexList);
 
         if (vmIndices.Count == 0)
         {
