@@ -152,8 +152,15 @@ internal sealed class MainForm : Form
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(StringDecoder.DecodedString97()).Click += delegate { EnsureBundledApp(); };
         menu.Items.Add(StringDecoder.DecodedString98()).Click += delegate { ConfirmAndRunCommand(); };
-        // Each click builds a new menu, so it is disposed once closed, after the clicked item's
-        // handler has run.
+        ShowOnce(menu);
+    }
+
+    /// <summary>
+    /// Each click builds a new menu, so it is disposed once closed, after the clicked item's
+    /// handler has run.
+    /// </summary>
+    private static void ShowOnce(ContextMenuStrip menu)
+    {
         menu.Closed += delegate { menu.BeginInvoke(new Action(menu.Dispose)); };
         menu.Show(Cursor.Position);
     }
@@ -238,8 +245,7 @@ internal sealed class MainForm : Form
         foreach (var (label, source, destination) in entries)
             menu.Items.Add(label).Click += async delegate { await ApplyPresetAsync(source, destination); };
 
-        menu.Closed += delegate { menu.BeginInvoke(new Action(menu.Dispose)); };
-        menu.Show(Cursor.Position);
+        ShowOnce(menu);
     }
 
     private async Task ApplyPresetAsync(string source, string destination)
@@ -334,8 +340,7 @@ internal sealed class MainForm : Form
 
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(StringDecoder.DecodedString116()).Enabled = false;
-        menu.Closed += delegate { menu.BeginInvoke(new Action(menu.Dispose)); };
-        menu.Show(Cursor.Position);
+        ShowOnce(menu);
     }
 
     /// <summary>
